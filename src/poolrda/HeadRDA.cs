@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Waher.Security.SHA3;
+using talratec.rdaa.network;
 using talratec.rdaa.configuration;
 using talratec.rdaa.rddc;
 using talratec.rdaa.heartbeat;

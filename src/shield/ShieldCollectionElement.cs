@@ -66,6 +66,10 @@ namespace talratec.rdaa.shield
     {
         NBTYPE_NONE,
         NBTYPE_EXIST,
-        NBTYPE_BLOCK
+        NBTYPE_BLOCK,
+        // Dialplan block codes: block virtual, block physical, both.
+        NBTYPE_VIR = 1,
+        NBTYPE_PHY = 2,
+        NBTYPE_VIR_PHY = 3
     }
 }

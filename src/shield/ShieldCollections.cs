@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using talratec.rdaa.utils;
 
 namespace talratec.rdaa.shield
 {

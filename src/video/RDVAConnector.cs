@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talratec.rdaa.log;
+using talratec.rdaa.audio.ffmpeg;
 using System;
 using System.Collections.Generic;
 using System.Threading;
