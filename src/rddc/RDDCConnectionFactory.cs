@@ -40,9 +40,15 @@ namespace talratec.rdaa.rddc
             {
                 logger.Log("NETWORK: connecting {0}:{1}", addres, port);
                 Thread.Sleep(4000);
-                // Wait() rethrows a failed connect wrapped in AggregateException; the exception
-                // propagates instead of leaving Connected false.
-                connection.ConnectAsync(addres, port).Wait();
+                try
+                {
+                    connection.ConnectAsync(addres, port).Wait();
+                }
+                catch (AggregateException e)
+                {
+                    // A failed connect leaves the socket unconnected; CreateConnection tries again.
+                    logger.Log("NETWORK: connect {0}:{1} error ({2})", addres, port, e.InnerException?.Message);
+                }
                 return connection;
             }
             else
@@ -58,8 +64,6 @@ namespace talratec.rdaa.rddc
         {
             var failedAttempts = 0;
             var connection = Connect(configuration, logger, delay);
-            // Only a socket whose connect completed without throwing but is not Connected reaches
-            // this loop.
             while (!connection.Connected)
             {
                 try

@@ -62,7 +62,7 @@ namespace talratec.rdaa.shield
                     // Output is read only after exit, so a detector that fills the pipe buffer can
                     // block until the timeout.
                     stdoutMessage = this.process.StandardOutput.ReadToEnd();                
-                    this.logger.Log("RDAA: shield detector : ", stdoutMessage); 
+                    this.logger.Log("RDAA: shield detector : {0}", stdoutMessage); 
                 }               
             }
             else

@@ -69,6 +69,20 @@ namespace talratec.rdaa.tests
         }
 
         [Fact]
+        public void RefusedConnectIsTriedAgainUntilRddcListens()
+        {
+            using Adapter adapter = new Adapter();
+            int port = Wait.FreePort();
+            System.Environment.SetEnvironmentVariable("RDDC_HOST_PORT", port.ToString());
+            adapter.Driver.Start();
+
+            Assert.True(adapter.WaitConsole("NETWORK: failed 127.0.0.1:" + port + " (1)", 20000));
+            using FakeRddc rddc = new FakeRddc(Adapter.Key, port);
+            Assert.NotNull(rddc.WaitFor("hello " + Uid + " 1", 30000));
+            Assert.DoesNotContain("STMDriverModule: line shield", adapter.ConsoleText);
+        }
+
+        [Fact]
         public void ClosedLinkIsReportedAndEndsTheService()
         {
             using Adapter adapter = new Adapter();

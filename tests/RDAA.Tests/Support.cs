@@ -80,10 +80,10 @@ namespace talratec.rdaa.tests
         public bool AnswerHeartbeats = true;
         public int Port { get; }
 
-        public FakeRddc(string key)
+        public FakeRddc(string key, int port = 0)
         {
             this.key = key;
-            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Task.Run(Accept);
