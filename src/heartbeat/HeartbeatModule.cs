@@ -26,11 +26,16 @@ namespace talratec.rdaa.heartbeat
         
         DateTime lastBeat;
         DateTime lastResponseBeat;
+        /// <summary>
+        /// Counts the Starts; a loop whose Start is no longer the latest ends.
+        /// </summary>
+        int run;
 
         public void Start()
         {
             // Clears a leftover Stop, so a restart after an earlier stop keeps running.
             Stop = false;
+            int thisRun = ++run;
             lastBeat = DateTime.Now;
             // The response clock starts now, so the first timeout comes no sooner than 2.5 periods
             // after Start.
@@ -41,6 +46,10 @@ namespace talratec.rdaa.heartbeat
                 // timing here has about one second of resolution.
                 while (!RDAA.m_CancelSignaled.WaitOne(1000))
                 {
+                    if (thisRun != run)
+                    {
+                        break;
+                    }
                     if (Stop)
                     {
                         // Stop is consumed, so it ends only this run of the loop.

@@ -24,7 +24,7 @@ namespace talratec.rdaa.messaging
         private AsyncCallback OnReadCallBack;
 
         private Queue<byte[]> m_TransmitQueue;
-        private IAsyncResult m_TransmitAsyncResult;
+        private bool m_Transmitting;
         private AsyncCallback OnWriteCallBack;
         protected int m_MessagesReceivedCount;
         protected DateTime m_LastMessageReceivedTime;
@@ -41,13 +41,14 @@ namespace talratec.rdaa.messaging
         public MessageConnection(Socket tcpSocket, Encoding encoding)
         {
             m_Encoding = encoding;
-            // 65536 bytes, one more than the largest payload a 2-byte length prefix can state.
-            m_ReceiveBuffer = new byte[ushort.MaxValue + 1];
+            // 65537 bytes, the largest frame: a 2-byte length prefix and the 65535-byte payload it
+            // can state.
+            m_ReceiveBuffer = new byte[ushort.MaxValue + 2];
             m_ReceiveBufferPosition = 0;
             OnReadCallBack = new AsyncCallback(OnRead);
 
             m_TransmitQueue = new Queue<byte[]>();
-            m_TransmitAsyncResult = null;
+            m_Transmitting = false;
             OnWriteCallBack = new AsyncCallback(OnWrite);
 
             m_TcpSocket = tcpSocket;
@@ -139,19 +140,22 @@ namespace talratec.rdaa.messaging
 
             lock (m_TransmitQueue)
             {
-                // Only one BeginSend is outstanding at a time. Later frames wait in the queue and
-                // OnWrite sends them in order, so frames never interleave on the stream.
-                if (m_TransmitAsyncResult == null || (m_TransmitAsyncResult != null && m_TransmitAsyncResult.IsCompleted))
+                // Only one BeginSend is outstanding at a time: m_Transmitting stays set until
+                // OnWrite finds the queue empty. Later frames wait in the queue and OnWrite sends
+                // them in order, so frames never interleave on the stream.
+                if (!m_Transmitting)
                 {
                     try
                     {
-                        m_TransmitAsyncResult = m_TcpSocket.BeginSend(messageBinaryLength, 0, messageBinaryLength.Length, SocketFlags.None, OnWriteCallBack, messageBinaryLength);
+                        m_Transmitting = true;
+                        m_TcpSocket.BeginSend(messageBinaryLength, 0, messageBinaryLength.Length, SocketFlags.None, OnWriteCallBack, messageBinaryLength);
                         return;
                     }
                     catch (Exception e)
                     {
                         // After a failed BeginSend the error is reported and this frame is not
                         // queued.
+                        m_Transmitting = false;
                         OnError(e.ToString());
                     }
                 } else
@@ -176,17 +180,19 @@ namespace talratec.rdaa.messaging
 
                     lock (m_TransmitQueue)
                     {
-                        // The next queued frame is sent from this completion. After a send error
-                        // the queue is left untouched.
-                        if (m_TransmitQueue.Count > 0)
+                        // The next queued frame is sent from this completion; with none left, the
+                        // next Write sends at once. After a send error the queue is left untouched.
+                        m_Transmitting = m_TransmitQueue.Count > 0;
+                        if (m_Transmitting)
                         {
                             byte[] data = m_TransmitQueue.Dequeue();
-                            m_TransmitAsyncResult = m_TcpSocket.BeginSend(data, 0, data.Length, SocketFlags.None, OnWriteCallBack, data);
+                            m_TcpSocket.BeginSend(data, 0, data.Length, SocketFlags.None, OnWriteCallBack, data);
                         }
                     }
                 }
                 else
                 {
+                    lock (m_TransmitQueue) m_Transmitting = false;
                     OnError(string.Format("OnWrite : {0}", socketErrorCode.ToString()));
                 }
             }
@@ -196,6 +202,7 @@ namespace talratec.rdaa.messaging
             }
             catch (Exception e)
             {
+                lock (m_TransmitQueue) m_Transmitting = false;
                 OnError(e.ToString());
             }
         }
@@ -223,7 +230,17 @@ namespace talratec.rdaa.messaging
                             if (m_ReceiveBufferPosition < (messageLength + 2))
                                 break;
 
-                            Message message = DecryptMessage(m_ReceiveBuffer, 2, messageLength);
+                            Message message = null;
+                            try
+                            {
+                                message = DecryptMessage(m_ReceiveBuffer, 2, messageLength);
+                            }
+                            catch (Exception e)
+                            {
+                                // A frame that cannot be read is reported and dropped; the frames
+                                // after it are read on.
+                                OnError(e.ToString());
+                            }
 
                             // keep possible next message in buffer for next loop  
                             Buffer.BlockCopy(m_ReceiveBuffer, (messageLength + 2), m_ReceiveBuffer, 0, (m_ReceiveBufferPosition - (messageLength + 2)));
@@ -235,14 +252,26 @@ namespace talratec.rdaa.messaging
                             // current.
                             m_MessagesReceivedCount++;
                             m_LastMessageReceivedTime = DateTime.Now;
-                            OnMessage(message);
+                            if (message != null)
+                            {
+                                // A handler that throws is reported, and the link reads on.
+                                try
+                                {
+                                    OnMessage(message);
+                                }
+                                catch (Exception e)
+                                {
+                                    OnError(e.ToString());
+                                }
+                            }
                         }
                     }
                     else
                     {
-                        // On TCP, a zero-byte read means the peer has closed its side. It is only
-                        // reported here, and receiving is re-armed below.
-                        OnError(string.Format("socket read a message of zero length"));
+                        // On TCP, a zero-byte read means the peer has closed its side: this side
+                        // closes too, and receiving ends.
+                        Close();
+                        return;
                     }
                 }
                 else
@@ -250,9 +279,9 @@ namespace talratec.rdaa.messaging
                     OnError(string.Format("socket read error {0}", socketErrorCode.ToString()));
                 }
 
-                // Reading is re-armed after every callback, including the error paths. The loop
-                // ends only when the socket is disposed and ObjectDisposedException is raised.
-                m_TcpSocket.BeginReceive(m_ReceiveBuffer, m_ReceiveBufferPosition, 2048, SocketFlags.None, OnReadCallBack, null);
+                // Reading is re-armed after every other callback, including the error paths. It
+                // takes at most the room left after a partial frame.
+                m_TcpSocket.BeginReceive(m_ReceiveBuffer, m_ReceiveBufferPosition, Math.Min(2048, m_ReceiveBuffer.Length - m_ReceiveBufferPosition), SocketFlags.None, OnReadCallBack, null);
             }
             catch (ObjectDisposedException)
             {

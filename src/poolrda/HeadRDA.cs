@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using talratec.rdaa.network;
 using talratec.rdaa.configuration;
 using talratec.rdaa.rddc;
@@ -173,9 +174,9 @@ namespace talratec.rdaa.poolrda
 
                 if (key == "heartbeat-period")
                 {
-                    // Parsing uses the current culture, so the accepted decimal separator depends
-                    // on locale; unparsable values keep the old period.
-                    if (double.TryParse(value, out double posibleHeartBeatPeriod))
+                    // The decimal separator is '.' whatever the locale; unparsable values keep the
+                    // old period.
+                    if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double posibleHeartBeatPeriod))
                     {
                         HeartBeatPeriod = posibleHeartBeatPeriod;
                     }

@@ -39,19 +39,6 @@ namespace talratec.rdaa.rddc
 
         protected override void OnMessage(Message message)
         {
-            // A handler that throws is reported, and the link reads on.
-            try
-            {
-                Dispatch(message);
-            }
-            catch (Exception e)
-            {
-                listener.OnRDDCConnectionError(address, e.ToString());
-            }
-        }
-
-        private void Dispatch(Message message)
-        {
             string[] arguments = message.Arguments;
             switch (message.Header)
             {
@@ -96,12 +83,6 @@ namespace talratec.rdaa.rddc
 
         protected override void OnError(string errorMessage)
         {
-            // MessageConnection reports the peer's close as a zero-length read.
-            if (errorMessage.Contains("zero length"))
-            {
-                Close();
-                return;
-            }
             listener.OnRDDCConnectionError(address, errorMessage);
         }
 

@@ -46,8 +46,10 @@ namespace talratec.rdaa.rddc
                 }
                 catch (AggregateException e)
                 {
-                    // A failed connect leaves the socket unconnected; CreateConnection tries again.
+                    // A failed connect's socket is released and comes back unconnected;
+                    // CreateConnection tries again.
                     logger.Log("NETWORK: connect {0}:{1} error ({2})", addres, port, e.InnerException?.Message);
+                    connection.Dispose();
                 }
                 return connection;
             }
@@ -55,6 +57,8 @@ namespace talratec.rdaa.rddc
             {
                 logger.Log("NETWORK: connect scheduled at {0} ({1} ms)", DateTime.Now.AddMilliseconds(delay).ToString("dd-MM-yyyy hh:mm:ss,fff"), delay);
                 Thread.Sleep(delay);
+                // The attempt after the delay makes its own socket.
+                connection.Dispose();
                 return Connect(configuration, logger);
             }
 

@@ -89,9 +89,8 @@ namespace talratec.rdaa.video
                     {
                         try
                         {
-                            // A result that is not a JSON array becomes null through 'as' and
-                            // still ends the retry loop.
-                            videoSources = JsonConvert.DeserializeObject(shieldController.GetVideoSource(adapterId)) as JArray;
+                            // A result that is not a JSON array throws too, so it is fetched again.
+                            videoSources = JArray.Parse(shieldController.GetVideoSource(adapterId));
                             break;
                         }
 
@@ -191,9 +190,11 @@ namespace talratec.rdaa.video
                                     string destinationID;
                                     string configuration;
 
-                                    TryGetVideoSourceData(videoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration);
-
-                                    Add(sourceAddress, destinationAddress, destinationID, configuration);
+                                    // A descriptor that cannot be read is logged there and gets no channel.
+                                    if (TryGetVideoSourceData(videoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration))
+                                    {
+                                        Add(sourceAddress, destinationAddress, destinationID, configuration);
+                                    }
                                 }
 
                                 catch (Exception ex)
@@ -260,25 +261,30 @@ namespace talratec.rdaa.video
 
             rtspProxyChannelsCollectionReaderWriterLockSlim.EnterWriteLock();
 
-            if (!rtspProxyChannels.ContainsKey(key))
+            try
             {
-                RTSPProxyChannel rtspProxyChannel = new RTSPProxyChannel(sourceAddress, destinationAddress, destinationID, configuration, logger);
-                rtspProxyChannels.Add(key, rtspProxyChannel);
+                if (!rtspProxyChannels.ContainsKey(key))
+                {
+                    RTSPProxyChannel rtspProxyChannel = new RTSPProxyChannel(sourceAddress, destinationAddress, destinationID, configuration, logger);
+                    rtspProxyChannels.Add(key, rtspProxyChannel);
 
-                // Addresses can contain user:password, so they are masked before logging.
-                logger.Log("RTSPProxyChannel: SourceAddress={0} DestinationAddress={1} DestinationID={2} has been added",
-                    sourceAddress.MaskPasswordFromURI(), destinationAddress.MaskPasswordFromURI(), destinationID);
+                    // Addresses can contain user:password, so they are masked before logging.
+                    logger.Log("RTSPProxyChannel: SourceAddress={0} DestinationAddress={1} DestinationID={2} has been added",
+                        sourceAddress.MaskPasswordFromURI(), destinationAddress.MaskPasswordFromURI(), destinationID);
 
-                rtspProxyChannel.Start();
+                    rtspProxyChannel.Start();
+                }
+
+                else
+                {
+                    logger.Log("RTSPProxyChannel: SourceAddress={0} DestinationAddress={1} DestinationID={2} has not been added, already exists",
+                        sourceAddress.MaskPasswordFromURI(), destinationAddress.MaskPasswordFromURI(), destinationID);
+                }
             }
-
-            else
+            finally
             {
-                logger.Log("RTSPProxyChannel: SourceAddress={0} DestinationAddress={1} DestinationID={2} has not been added, already exists",
-                    sourceAddress.MaskPasswordFromURI(), destinationAddress.MaskPasswordFromURI(), destinationID);
+                rtspProxyChannelsCollectionReaderWriterLockSlim.ExitWriteLock();
             }
-
-            rtspProxyChannelsCollectionReaderWriterLockSlim.ExitWriteLock();
         }
 
         /// <summary>
@@ -290,15 +296,20 @@ namespace talratec.rdaa.video
 
             rtspProxyChannelsCollectionReaderWriterLockSlim.EnterWriteLock();
 
-            if (rtspProxyChannels.ContainsKey(key))
+            try
             {
-                RTSPProxyChannel rtspProxyChannel = rtspProxyChannels[key];
-                rtspProxyChannels.Remove(key);
+                if (rtspProxyChannels.ContainsKey(key))
+                {
+                    RTSPProxyChannel rtspProxyChannel = rtspProxyChannels[key];
+                    rtspProxyChannels.Remove(key);
 
-                rtspProxyChannel.Stop("RDVA connector removed");
+                    rtspProxyChannel.Stop("RDVA connector removed");
+                }
             }
-
-            rtspProxyChannelsCollectionReaderWriterLockSlim.ExitWriteLock();
+            finally
+            {
+                rtspProxyChannelsCollectionReaderWriterLockSlim.ExitWriteLock();
+            }
         }
 
         private bool CompareMultipleSources(string[] multipleSources1, string[] multipleSources2)

@@ -102,6 +102,7 @@ namespace talratec.rdaa.tests
 
             adapter.Rddc.Send(Uid, "bogus 1 2");
             adapter.Rddc.Send(Uid, "release onlyone");
+            adapter.Rddc.Send(Uid, "");
             adapter.Rddc.Send(Uid, "state");
 
             Assert.NotNull(adapter.Rddc.WaitFor("state 0;"));

@@ -53,6 +53,21 @@ namespace talratec.rdaa.tests
         }
 
         [Fact]
+        public void AnswerThatIsNotAListIsFetchedAgainAndAnUnreadableEntryGetsNoRelay()
+        {
+            using Adapter adapter = new Adapter();
+            adapter.Rdba.VideoSources = "{}";
+            adapter.Start();
+
+            adapter.Rddc.Send(Uid, "videosources");
+            Assert.True(Wait.Until(() => adapter.Rdba.Requests.Any(r => r.Path == "/videosources/" + Uid)));
+            adapter.Rdba.VideoSources = "[{\"uid\":\"cam-0\"}," + PlainCamera + "]";
+
+            Assert.True(adapter.WaitConsole(Plain + " has been added"), "the list was not fetched again");
+            Assert.DoesNotContain("DestinationID= has been added", adapter.ConsoleText);
+        }
+
+        [Fact]
         public void MaskPasswordFromURIHidesOnlyThePassword()
         {
             Assert.Equal("rtsp://user:***@host:554/x", "rtsp://user:secret@host:554/x".MaskPasswordFromURI());
