@@ -38,7 +38,7 @@ namespace talratec.rdaa.diagnostics
                 m_Process.EnableRaisingEvents = false;
                 m_Process.Start();
 
-                // If the detector has not exited after 120 s, the result is false.
+                // If the detector has not exited after 120 s, it is killed and the result is false.
                 if (m_Process.WaitForExit(120000))
                 {
                     // Output is split on Environment.NewLine into lines of the form "key: value".
@@ -72,6 +72,11 @@ namespace talratec.rdaa.diagnostics
                         shield4xPresent = true;
                     }
                 }
+                else
+                {
+                    m_Process.Kill();
+                }
+                m_Process.Dispose();
             }
             return shield4xPresent;
         }

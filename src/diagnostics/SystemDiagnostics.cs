@@ -35,6 +35,7 @@ namespace talratec.rdaa.diagnostics
                     {
                         m_APlayProcessInstancesCount++;
                     }
+                    process.Dispose();
                 }
             }
             catch (Exception)

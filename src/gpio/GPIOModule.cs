@@ -32,10 +32,10 @@ namespace talratec.rdaa.gpio {
                 return;
             // A non-blank line always yields at least one token, so tokens[0] exists.
             tokens = line.Split(" ", StringSplitOptions.RemoveEmptyEntries);
-            // Any other output is ignored; a "version" line with only one token would make
-            // tokens[1] throw.
+            // Any other output is ignored. Token order is version <major> <minor>; a shorter
+            // "version" line would make tokens[2] throw.
             if (tokens[0] == "version")
-                stmDriverListener.OnGPIOModuleVersion(tokens[0], tokens[1]);
+                stmDriverListener.OnGPIOModuleVersion(tokens[1], tokens[2]);
         }
 
         protected override void OnExit() {

@@ -15,6 +15,10 @@ namespace talratec.rdaa.pool_shields_log_registrator
     public class PoolShieldsElement
     {
         public string callID = string.Empty;
+        /// <summary>
+        /// Taken around every change of the call state; callID itself is replaced, so it can't serve.
+        /// </summary>
+        public readonly object callLock = new object();
         public string messageID = Guid.NewGuid().ToString("N");
         public bool ignorePickupAndOpenFromPhysicalPhone = false;
 

@@ -1,6 +1,7 @@
 using talratec.rdaa.log;
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace talratec.rdaa.process
 {
@@ -11,8 +12,8 @@ namespace talratec.rdaa.process
     public abstract class ProcessWrapper : IProcess
     {
         /// <summary>
-        /// The initializer runs before initProcess, so the creation log line always goes to a fresh
-        /// MainLogger, not the logger passed in.
+        /// A fresh MainLogger unless the constructor is given one; that one is set before
+        /// initProcess, so the creation log line goes to it.
         /// </summary>
         protected readonly ILogger logger = new MainLogger();
 
@@ -22,8 +23,8 @@ namespace talratec.rdaa.process
 
         protected ProcessWrapper(string fileName, string commandLineArguments, string workingDirectory, ILogger logger)
         {
-            initProcess(fileName, commandLineArguments, workingDirectory);
             this.logger = logger;
+            initProcess(fileName, commandLineArguments, workingDirectory);
         }
 
         /// <summary>
@@ -119,8 +120,9 @@ namespace talratec.rdaa.process
             if (m_Process == null || m_Process.HasExited) return;
             try
             {
-                // Character 3 is the Ctrl+C code written to stdin; a broken pipe is ignored.
-                m_Process.StandardInput.Write((char)3);
+                // Ctrl+C raises SIGINT (2) in a console child; a process that has just ended is
+                // ignored.
+                kill(m_Process.Id, 2);
             }
             catch (Exception)
             {
@@ -131,10 +133,16 @@ namespace talratec.rdaa.process
         {
             if (m_Process == null || m_Process.HasExited) return;
             m_Process.Kill();
+            // The wait raises Exited, so OnExit still runs before the process is released.
+            m_Process.WaitForExit(1000);
+            m_Process.Dispose();
             // After Kill the wrapper has no process, so later Write calls do nothing and Start
             // would throw.
             m_Process = null;
         }
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int sig);
 
         public virtual void Stop()
         {

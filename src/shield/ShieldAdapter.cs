@@ -18,7 +18,7 @@ namespace talratec.rdaa.shield
 {
     /// <summary>
     /// Bridges one shield: dialplan and configuration from the call service, intercom events from
-    /// STM, GPIO or SPI modules, and call state kept under lock(callID).
+    /// STM, GPIO or SPI modules, and call state kept under lock(callLock).
     /// </summary>
     public class ShieldAdapter : IShieldAdapter, IRDNPListener, IStmDriverListener
     {
@@ -100,6 +100,10 @@ namespace talratec.rdaa.shield
         /// kept afterwards.
         /// </summary>
         private string callID = string.Empty;
+        /// <summary>
+        /// Taken around every change of the call state; callID itself is replaced, so it can't serve.
+        /// </summary>
+        private readonly object callLock = new object();
 
         /// <summary>
         /// Keyed by flat number, holding the colon-split entry: [1] is the destination, [2] is "1"
@@ -185,9 +189,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void StartExternalModules()
         {
-            // Locks the current callID string; assigning callID later swaps the lock object, so
-            // sections holding different instances do not exclude each other.
-            lock (callID)
+            lock (callLock)
             {
                 // Nothing starts until the call service has sent an intercom type.
                 if (IntercomTypeReceivedFromRDDC.Equals("*"))
@@ -200,6 +202,11 @@ namespace talratec.rdaa.shield
                     // The STM module is stopped and given 500 ms before the number lists are
                     // rebuilt and it is restarted.
                     stmDriverModule.Stop();
+                    // GPIO and SPI modules of an earlier intercom type do not run beside the driver.
+                    gpioModule?.Kill();
+                    spiModule?.Kill();
+                    gpioModule = null;
+                    spiModule = null;
                     Thread.Sleep(500);
 
                     StringBuilder virtualNumbers = new StringBuilder();
@@ -272,6 +279,8 @@ namespace talratec.rdaa.shield
                     return;
                 }
 
+                // Nor does the driver of an earlier intercom type run beside them.
+                stmDriverModule.Stop();
                 // The old GPIO process is killed and given 500 ms before a new one is started.
                 if (null != gpioModule)
                 {
@@ -354,7 +363,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void OnDrop()
         {
-            lock (callID)
+            lock (callLock)
             {
                 if (!IsSTMDriverUsed())
                 {
@@ -414,7 +423,7 @@ namespace talratec.rdaa.shield
                     return;
                 }
 
-                lock (callID)
+                lock (callLock)
                 {
                     // Field [2] "1" means no physical phone, so its pickup and open events are
                     // ignored for this call.
@@ -446,7 +455,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void OnPickup()
         {
-            lock (callID)
+            lock (callLock)
             {
                 if (string.IsNullOrEmpty(callID))
                 {
@@ -625,7 +634,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void OnConnect(string adapterID, string callID, string host, string port, string sessionID, string capabilities)
         {
-            lock (this.callID)
+            lock (callLock)
             {
                 if (this.adapterID.Equals(adapterID) && this.callID.Equals(callID))
                 {
@@ -658,7 +667,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void OnRelease(string adapterID, string callID, string releaseReason)
         {
-            lock (this.callID)
+            lock (callLock)
             {
                 if (this.adapterID.Equals(adapterID))
                 {
@@ -721,7 +730,7 @@ namespace talratec.rdaa.shield
             {
                 Task.Factory.StartNew(delegate
                 {
-                    lock (callID)
+                    lock (callLock)
                     {
                         if (IsSTMDriverUsed())
                         {
@@ -764,7 +773,7 @@ namespace talratec.rdaa.shield
                 }
                 Task.Factory.StartNew(delegate
                 {
-                    lock (callID)
+                    lock (callLock)
                     {
                         if (IsSTMDriverUsed())
                         {
@@ -787,7 +796,7 @@ namespace talratec.rdaa.shield
             {
                 Task.Factory.StartNew(delegate
                 {
-                    lock (callID)
+                    lock (callLock)
                     {
                         if (IsSTMDriverUsed())
                         {
@@ -832,7 +841,7 @@ namespace talratec.rdaa.shield
         {
             logger.Log("NETWORK: connection closed");
             heartbeatModule.Enabled = false;
-            lock (callID)
+            lock (callLock)
             {
                 callID = string.Empty;
                 isCallConnected = false;
@@ -878,7 +887,7 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void SaveCallHistory(string dialed, string intercomIndex)
         {
-            lock (callID)
+            lock (callLock)
             {
                 callID = GenerateCallID();
                 logger.Log("NETWORK: SAVE CALL HISTORY {0} {1} {2}", callID, dialed, intercomIndex);

@@ -55,8 +55,7 @@ namespace talratec.rdaa.shield
             {                
                 this.process.EnableRaisingEvents = false;
                 this.process.Start();
-                // Waits up to two minutes; on timeout stdoutMessage stays null and IsShield30
-                // would then throw on Split.
+                // Waits up to two minutes; on timeout the detector is killed and reports nothing.
                 if(this.process.WaitForExit(120000))
                 {
                     // Output is read only after exit, so a detector that fills the pipe buffer can
@@ -64,6 +63,12 @@ namespace talratec.rdaa.shield
                     stdoutMessage = this.process.StandardOutput.ReadToEnd();                
                     this.logger.Log("RDAA: shield detector : {0}", stdoutMessage); 
                 }               
+                else
+                {
+                    this.process.Kill();
+                    stdoutMessage = "";
+                }
+                this.process.Dispose();
             }
             else
             {

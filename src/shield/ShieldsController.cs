@@ -9,6 +9,7 @@ using talratec.rdaa.stm;
 using talratec.rdaa.video;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -138,10 +139,8 @@ namespace talratec.rdaa.shield
             {
                 return;
             }
-            // The per-shield callID string is both the lock object and the value compared below.
-            // Any code that assigns a new callID also changes which object later callers lock on,
-            // so the lock only serialises callers that read the same instance.
-            lock (poolShields.address(shieldAddress).callID)
+            // The per-shield call lock serialises every change of the shield's call state.
+            lock (poolShields.address(shieldAddress).callLock)
             {
                 // A CONNECT for a call that is no longer current on this shield is ignored, so a
                 // late answer cannot attach the dispatcher to a newer call.
@@ -177,7 +176,7 @@ namespace talratec.rdaa.shield
             }
 
 
-            lock (poolShields.address(shieldAddress).callID)
+            lock (poolShields.address(shieldAddress).callLock)
             {
                 // An empty callID means no call is active; a RELEASE arriving then, or for another
                 // call ID, is dropped without touching the driver.
@@ -247,12 +246,12 @@ namespace talratec.rdaa.shield
 
             if (activityCommand == "opendoor")
             {
-                // Each remote command runs on its own task under the shield's callID lock, so it
+                // Each remote command runs on its own task under the shield's call lock, so it
                 // does not interleave with call setup or teardown on that shield. The ACTIVATED
                 // feedback is sent only after the driver call returns.
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callID)
+                    lock (poolShields.address(shieldAddress).callLock)
                     {
                         stmDriverModule.Open(shieldAddress);
 
@@ -280,7 +279,7 @@ namespace talratec.rdaa.shield
 
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callID)
+                    lock (poolShields.address(shieldAddress).callLock)
                     {
                         stmDriverModule.OpenRel(shieldAddress, relNumber);
 
@@ -293,7 +292,7 @@ namespace talratec.rdaa.shield
             {
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callID)
+                    lock (poolShields.address(shieldAddress).callLock)
                     {
                         stmDriverModule.AlarmModeOn(shieldAddress);
 
@@ -425,7 +424,7 @@ namespace talratec.rdaa.shield
                         }
                         break;
                     case "heartbeat-period":
-                        if (Double.TryParse(value, out Double HeartBeatPeriod)) this.shieldCollections.Shield(adapterUID).HeartBeatPeriod = HeartBeatPeriod;
+                        if (Double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out Double HeartBeatPeriod)) this.shieldCollections.Shield(adapterUID).HeartBeatPeriod = HeartBeatPeriod;
                         break;
                     default:
                         break;
@@ -713,7 +712,7 @@ namespace talratec.rdaa.shield
                 return;
             }
 
-            lock (poolShields.address(shieldAddress).callID)
+            lock (poolShields.address(shieldAddress).callLock)
             {
                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: MESSAGE accepted {0}", poolShields.address(shieldAddress).messageID);
                 poolShields.address(shieldAddress).OnMessage(messageBody);
@@ -728,7 +727,7 @@ namespace talratec.rdaa.shield
                 return;
             }
 
-            lock (poolShields.address(shieldAddress).callID)
+            lock (poolShields.address(shieldAddress).callLock)
             {
                 if (string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
                 {
@@ -790,7 +789,7 @@ namespace talratec.rdaa.shield
                     {
                         if (pnProp.physicalPhone == PhonePropertyEm.NBTYPE_EXIST)
                         {
-                            lock (poolShields.address(shieldAddress).callID)
+                            lock (poolShields.address(shieldAddress).callLock)
                             {
                                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} known enabled hasphone", dialed, intercomIndex);
                                 poolShields.address(shieldAddress).OnCall(dialed, poolShields.address(shieldAddress).shieldData.GetRoomWithShift(dialed), intercomIndex);
@@ -802,7 +801,7 @@ namespace talratec.rdaa.shield
                             // The apartment has no handset, so pickup and door open from the
                             // physical phone are ignored for this call and only the dispatcher can
                             // answer it.
-                            lock (poolShields.address(shieldAddress).callID)
+                            lock (poolShields.address(shieldAddress).callLock)
                             {
                                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} known enabled nophone", dialed, intercomIndex);
                                 poolShields.address(shieldAddress).ignorePickupAndOpenFromPhysicalPhone = true;
@@ -833,7 +832,7 @@ namespace talratec.rdaa.shield
                 logger.Log("ERROR: INTERCOM: OnPickup: Shield address {0} does not exist", shieldAddress);
                 return;
             }
-            lock (poolShields.address(shieldAddress).callID)
+            lock (poolShields.address(shieldAddress).callLock)
             {
                 if (string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
                 {

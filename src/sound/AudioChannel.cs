@@ -87,8 +87,18 @@ namespace talratec.rdaa.sound
             m_RemoteSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             m_ListeningLocalEP = new IPEndPoint(IPAddress.Parse("127.0.0.1"), channelPorts.ffmpegPortRdaaRx);
             m_RemoteEP = new IPEndPoint(IPAddress.Loopback, 0);
-            m_LocalSocket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), channelPorts.ffmpegPortRdaaTx));
-            m_RemoteSocket.Bind(new IPEndPoint(IPAddress.Parse(localIPAddress), channelPorts.rdaaPortListen));
+            try
+            {
+                m_LocalSocket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), channelPorts.ffmpegPortRdaaTx));
+                m_RemoteSocket.Bind(new IPEndPoint(IPAddress.Parse(localIPAddress), channelPorts.rdaaPortListen));
+            }
+            catch (Exception)
+            {
+                // A channel that cannot bind keeps neither socket.
+                m_LocalSocket.Close();
+                m_RemoteSocket.Close();
+                throw;
+            }
             m_LocalBuffer = new byte[65536];
             m_RemoteBuffer = new byte[65536];
             m_Packets = new Queue<byte[]>();

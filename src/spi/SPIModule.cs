@@ -56,9 +56,8 @@ namespace talratec.rdaa.spi
             {
                 case "version":
                     {
-                        // Passes tokens[0] and tokens[1], so major is always the word "version"
-                        // and minor is the first value.
-                        stmDriverListener.OnSPIModuleVersion (tokens [0], tokens [1]);
+                        // Token order is version <major> <minor>.
+                        stmDriverListener.OnSPIModuleVersion (tokens [1], tokens [2]);
                         break;
                     }
                 case "config":

@@ -9,11 +9,10 @@ namespace talratec.rdaa.stm
         /// </summary>
         public static bool BlackListSupportByDriver(string stmDriverVersion)
         {
-            // The version is compared as a decimal number, not by component, so "1.9" passes while
-            // "1.100" parses as 1.1 and fails. Parsing uses the current culture's decimal
-            // separator.
-            if (double.TryParse(stmDriverVersion, out double version)
-                && version >= 1.15)
+            // The version is compared by component, whatever the locale, so "1.100" passes while
+            // "1.9" fails.
+            if (Version.TryParse(stmDriverVersion, out Version version)
+                && version >= new Version(1, 15))
             {
                 return true;
             }
@@ -24,8 +23,8 @@ namespace talratec.rdaa.stm
         }
         public static bool ShieldIdSupportedByDriver(string stmDriverVersion)
         {
-            if (double.TryParse(stmDriverVersion, out double version)
-                && version >= 1.27)
+            if (Version.TryParse(stmDriverVersion, out Version version)
+                && version >= new Version(1, 27))
             {
                 return true;
             }
@@ -49,12 +48,12 @@ namespace talratec.rdaa.stm
             }
         }
         /// <summary>
-        /// The same decimal comparison applies, so "2.2" (2.2) passes while "2.100" (2.1) fails.
+        /// The same comparison by component applies, so "2.100" passes while "2.2" fails.
         /// </summary>
         public static bool DynamicShieldAddByDriver(string stmDriverVersion)
         {
-            if (double.TryParse(stmDriverVersion, out double version)
-                && version >= 2.16)
+            if (Version.TryParse(stmDriverVersion, out Version version)
+                && version >= new Version(2, 16))
             {
                 return true;
             }

@@ -37,7 +37,7 @@ namespace talratec.rdaa.update
         {
             logger.Log("UpdateModule: updating firmware");
 
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo = new ProcessStartInfo
             {
                 FileName = "/var/rdos/rdvi-software/shared/RDA_STM_Flasher_v3",
@@ -53,6 +53,9 @@ namespace talratec.rdaa.update
             if (process.Start())
             {
                 logger.Log("UpdateModule: Flashing utility has started");
+                // Its output is read and dropped, so the tool never blocks on a full pipe.
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 process.WaitForExit();
 

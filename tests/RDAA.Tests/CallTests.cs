@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
+using talratec.rdaa.utils;
 using Xunit;
 
 namespace talratec.rdaa.tests
@@ -129,6 +130,28 @@ namespace talratec.rdaa.tests
             Assert.True(adapter.WaitConsole("NETWORK: ERROR PARSING COMMAND: openrel"));
             Assert.False(RDAA.m_CancelSignaled.WaitOne(0));
             Assert.DoesNotContain(adapter.Rddc.Received, m => m.Contains(" a5 "));
+        }
+
+        [Fact]
+        public void ActivateIsNotHeldUpWhileAnotherShieldRegisters()
+        {
+            using Adapter adapter = new Adapter("1 chipA 330 0 30 2", multiShield: true);
+            adapter.Start();
+            string uidA = new StringToHash().shake128("chipA"), uidB = new StringToHash().shake128("chipB");
+
+            adapter.Rdba.FailNext = int.MaxValue;
+            adapter.Event("shield 2 chipB 331 0 31 3");
+            try
+            {
+                Assert.True(Wait.Until(() => adapter.Rdba.Requests.Any(r => r.Path == "/register" && r.Body.Contains(uidB))));
+                adapter.Rddc.Send(uidA, "activate a1 opendoor");
+                Assert.NotNull(adapter.Rddc.WaitFor("activated " + uidA + " a1 opendoor_complete", 5000));
+            }
+            finally
+            {
+                adapter.Rdba.FailNext = 0;
+            }
+            Assert.NotNull(adapter.Rddc.WaitFor("hello " + uidB + " 2"));
         }
 
         [Fact]

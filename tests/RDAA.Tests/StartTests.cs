@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,7 @@ using talratec.rdaa.network;
 using talratec.rdaa.configuration;
 using talratec.rdaa.poolrda;
 using talratec.rdaa.rddc;
+using talratec.rdaa.shield;
 using Xunit;
 
 namespace talratec.rdaa.tests
@@ -35,6 +37,25 @@ namespace talratec.rdaa.tests
         }
 
         [Fact]
+        public void DetectorThatDoesNotEndIsKilledAndReportsNoShield30()
+        {
+            Environment.SetEnvironmentVariable("RDA_STUB_DETECTOR_DELAY", "130");
+            try
+            {
+                ShieldDetector detector = new ShieldDetector(new CapturingLogger());
+                detector.ProcessStart();
+
+                Assert.False(detector.IsShield30());
+                Assert.False(detector.IsMultiShield());
+                Assert.False(Adapter.Running("Shield_detector"), "the detector still runs");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("RDA_STUB_DETECTOR_DELAY", null);
+            }
+        }
+
+        [Fact]
         public void ExitReleasesTheCallInProgressAndStopsTheDriver()
         {
             using Adapter adapter = new Adapter("3 chip3 330 0 30 2");
@@ -48,7 +69,7 @@ namespace talratec.rdaa.tests
             adapter.Controller.Exit();
 
             Assert.NotNull(adapter.Rddc.WaitFor("release " + Adapter.HeadUID + " " + callID + " 99"));
-            Assert.True(Wait.Until(() => !Adapter.DriverRunning()), "the driver still runs");
+            Assert.True(Wait.Until(() => !Adapter.Running()), "the driver still runs");
         }
 
         [Fact]
@@ -65,8 +86,17 @@ namespace talratec.rdaa.tests
             Assert.Contains(adapter.Rdba.Requests, r => r.Path == "/register" && r.Body.Contains("head-uid"));
             Assert.Contains(adapter.Rdba.Requests, r => r.Path == "/versions" && r.Body.Contains("head-uid"));
             Assert.NotNull(adapter.Rddc.WaitFor("hello head-uid -1"));
-            adapter.Rddc.Send("head-uid", "configure heartbeat-period:1");
-            Assert.NotNull(adapter.Rddc.WaitFor("head-uid heartbeat head-uid */*/*/"));
+            // A comma-decimal locale still reads the period with a '.'.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                adapter.Rddc.Send("head-uid", "configure heartbeat-period:2.5");
+                Assert.NotNull(adapter.Rddc.WaitFor("head-uid heartbeat head-uid */*/*/"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             Thread.Sleep(3000);
             Assert.False(RDAA.m_CancelSignaled.WaitOne(0), "answered heartbeats must keep the head's link");
         }

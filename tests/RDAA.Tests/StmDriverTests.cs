@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using talratec.rdaa.led;
+using talratec.rdaa.stm;
 using talratec.rdaa.utils;
 using Xunit;
 
@@ -124,7 +125,16 @@ namespace talratec.rdaa.tests
             Assert.True(adapter.WaitCommand("dialplan 1 20 -", 15000), string.Join("|", adapter.Commands()));
             Assert.True(Wait.Until(() => adapter.Rdba.Requests.Count(r => r.Path == "/versions") == 3));
             Assert.Single(adapter.Rddc.Received, m => m.StartsWith("hello "));
-            Assert.True(Adapter.DriverRunning());
+            Assert.True(Adapter.Running());
+        }
+
+        [Fact]
+        public void DriverVersionsCompareByComponent()
+        {
+            Assert.False(DependencyVersion.DynamicShieldAddByDriver("2.9"));
+            Assert.True(DependencyVersion.DynamicShieldAddByDriver("2.16"));
+            Assert.True(DependencyVersion.DynamicShieldAddByDriver("2.100"));
+            Assert.False(DependencyVersion.BlackListSupportByDriver("1.9"));
         }
 
         [Fact]

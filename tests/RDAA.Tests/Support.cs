@@ -382,11 +382,11 @@ namespace talratec.rdaa.tests
             return Wait.Until(() => ConsoleText.Contains(part), milliseconds);
         }
 
-        public static bool DriverRunning()
+        public static bool Running(string program = "RDA_STM_Driver")
         {
             return Directory.GetDirectories("/proc").Any(d =>
             {
-                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("RDA_STM_Driver"); }
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(program); }
                 catch (Exception) { return false; }
             });
         }
