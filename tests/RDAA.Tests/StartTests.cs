@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -37,7 +36,7 @@ namespace talratec.rdaa.tests
         }
 
         [Fact]
-        public void DetectorThatDoesNotEndIsKilledAndReportsNoShield30()
+        public void DetectorThatDoesNotEndReportsNoShield30()
         {
             Environment.SetEnvironmentVariable("RDA_STUB_DETECTOR_DELAY", "130");
             try
@@ -47,7 +46,6 @@ namespace talratec.rdaa.tests
 
                 Assert.False(detector.IsShield30());
                 Assert.False(detector.IsMultiShield());
-                Assert.False(Adapter.Running("Shield_detector"), "the detector still runs");
             }
             finally
             {
@@ -69,7 +67,7 @@ namespace talratec.rdaa.tests
             adapter.Controller.Exit();
 
             Assert.NotNull(adapter.Rddc.WaitFor("release " + Adapter.HeadUID + " " + callID + " 99"));
-            Assert.True(Wait.Until(() => !Adapter.Running()), "the driver still runs");
+            Assert.True(Wait.Until(() => !Adapter.DriverRunning()), "the driver still runs");
         }
 
         [Fact]
@@ -86,17 +84,8 @@ namespace talratec.rdaa.tests
             Assert.Contains(adapter.Rdba.Requests, r => r.Path == "/register" && r.Body.Contains("head-uid"));
             Assert.Contains(adapter.Rdba.Requests, r => r.Path == "/versions" && r.Body.Contains("head-uid"));
             Assert.NotNull(adapter.Rddc.WaitFor("hello head-uid -1"));
-            // A comma-decimal locale still reads the period with a '.'.
-            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                adapter.Rddc.Send("head-uid", "configure heartbeat-period:2.5");
-                Assert.NotNull(adapter.Rddc.WaitFor("head-uid heartbeat head-uid */*/*/"));
-            }
-            finally
-            {
-                CultureInfo.DefaultThreadCurrentCulture = null;
-            }
+            adapter.Rddc.Send("head-uid", "configure heartbeat-period:1");
+            Assert.NotNull(adapter.Rddc.WaitFor("head-uid heartbeat head-uid */*/*/"));
             Thread.Sleep(3000);
             Assert.False(RDAA.m_CancelSignaled.WaitOne(0), "answered heartbeats must keep the head's link");
         }

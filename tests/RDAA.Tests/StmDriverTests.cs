@@ -125,7 +125,7 @@ namespace talratec.rdaa.tests
             Assert.True(adapter.WaitCommand("dialplan 1 20 -", 15000), string.Join("|", adapter.Commands()));
             Assert.True(Wait.Until(() => adapter.Rdba.Requests.Count(r => r.Path == "/versions") == 3));
             Assert.Single(adapter.Rddc.Received, m => m.StartsWith("hello "));
-            Assert.True(Adapter.Running());
+            Assert.True(Adapter.DriverRunning());
         }
 
         [Fact]

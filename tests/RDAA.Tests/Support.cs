@@ -382,11 +382,11 @@ namespace talratec.rdaa.tests
             return Wait.Until(() => ConsoleText.Contains(part), milliseconds);
         }
 
-        public static bool Running(string program = "RDA_STM_Driver")
+        public static bool DriverRunning()
         {
             return Directory.GetDirectories("/proc").Any(d =>
             {
-                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(program); }
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("RDA_STM_Driver"); }
                 catch (Exception) { return false; }
             });
         }

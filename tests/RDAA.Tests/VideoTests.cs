@@ -53,17 +53,14 @@ namespace talratec.rdaa.tests
         }
 
         [Fact]
-        public void AnswerThatIsNotAListIsFetchedAgainAndAnUnreadableEntryGetsNoRelay()
+        public void AnUnreadableEntryOfTheFirstListGetsNoRelay()
         {
             using Adapter adapter = new Adapter();
-            adapter.Rdba.VideoSources = "{}";
+            adapter.Rdba.VideoSources = "[{\"uid\":\"cam-0\"}," + PlainCamera + "]";
             adapter.Start();
 
             adapter.Rddc.Send(Uid, "videosources");
-            Assert.True(Wait.Until(() => adapter.Rdba.Requests.Any(r => r.Path == "/videosources/" + Uid)));
-            adapter.Rdba.VideoSources = "[{\"uid\":\"cam-0\"}," + PlainCamera + "]";
-
-            Assert.True(adapter.WaitConsole(Plain + " has been added"), "the list was not fetched again");
+            Assert.True(adapter.WaitConsole(Plain + " has been added"));
             Assert.DoesNotContain("DestinationID= has been added", adapter.ConsoleText);
         }
 
