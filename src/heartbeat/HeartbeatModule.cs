@@ -109,8 +109,8 @@ namespace talratec.rdaa.heartbeat
 
         private void OnHeartBeat(string heartbeatInfo)
         {
-            string heartbeatA = string.Format("{0}/{1}/{2}/", Configuration.RDVIVersion, "*", Configuration.IntercomType);
-            hearbeatRDDC.SendHeartbeat(Configuration.AdapterUID, heartbeatA + heartbeatInfo);
+            string heartbeatPrefix = string.Format("{0}/{1}/{2}/", Configuration.RDVIVersion, "*", Configuration.IntercomType);
+            hearbeatRDDC.SendHeartbeat(Configuration.AdapterUID, heartbeatPrefix + heartbeatInfo);
             UpdateTime();
         }
     }

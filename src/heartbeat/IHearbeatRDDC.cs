@@ -6,6 +6,6 @@ namespace talratec.rdaa.heartbeat
         /// HeartbeatModule passes the adapter UID first and the slash-separated heartbeat text
         /// second.
         /// </summary>
-        void SendHeartbeat(string heartbeatA, string heartbeatB);
+        void SendHeartbeat(string uid, string info);
     }
 }

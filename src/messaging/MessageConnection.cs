@@ -132,11 +132,11 @@ namespace talratec.rdaa.messaging
             byte[] messageBinary = EncryptMessage(message);
             // Example: a 300-byte payload becomes 302 bytes on the wire, starting 0x2C, 0x01, with
             // the low byte first.
-            byte[] messageBinaryLength = new byte[messageBinary.Length + 2];
-            messageBinaryLength[0] = (byte)(messageBinary.Length & 0xFF);
-            messageBinaryLength[1] = (byte)(messageBinary.Length >> 8);
+            byte[] frame = new byte[messageBinary.Length + 2];
+            frame[0] = (byte)(messageBinary.Length & 0xFF);
+            frame[1] = (byte)(messageBinary.Length >> 8);
 
-            Buffer.BlockCopy(messageBinary, 0, messageBinaryLength, 2, messageBinary.Length);
+            Buffer.BlockCopy(messageBinary, 0, frame, 2, messageBinary.Length);
 
             lock (m_TransmitQueue)
             {
@@ -148,7 +148,7 @@ namespace talratec.rdaa.messaging
                     try
                     {
                         m_Transmitting = true;
-                        m_TcpSocket.BeginSend(messageBinaryLength, 0, messageBinaryLength.Length, SocketFlags.None, OnWriteCallBack, messageBinaryLength);
+                        m_TcpSocket.BeginSend(frame, 0, frame.Length, SocketFlags.None, OnWriteCallBack, frame);
                         return;
                     }
                     catch (Exception e)
@@ -160,7 +160,7 @@ namespace talratec.rdaa.messaging
                     }
                 } else
                 {
-                    m_TransmitQueue.Enqueue(messageBinaryLength);
+                    m_TransmitQueue.Enqueue(frame);
                 }
             }
         }

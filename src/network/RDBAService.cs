@@ -87,7 +87,7 @@ namespace talratec.rdaa.network
         /// <summary>
         /// The body text as it came: a JSON array of video source objects.
         /// </summary>
-        public string GetVideSources(string uid)
+        public string GetVideoSources(string uid)
         {
             return Send(HttpMethod.Get, "/videosources/" + Uri.EscapeDataString(uid ?? string.Empty), null, true);
         }

@@ -72,7 +72,7 @@ namespace talratec.rdaa.pool_shields_log_registrator
         {
             foreach (int shieldAddress in Addresses())
             {
-                PoolShieldsElement element = address(shieldAddress);
+                PoolShieldsElement element = Element(shieldAddress);
                 lock (element.callID)
                 {
                     if (!string.IsNullOrEmpty(element.callID))
@@ -129,7 +129,7 @@ namespace talratec.rdaa.pool_shields_log_registrator
             }
         }
 
-        public PoolShieldsElement address(int address)
+        public PoolShieldsElement Element(int address)
         {
             lock (elements)
             {

@@ -124,7 +124,7 @@ namespace talratec.rdaa.poolrda
             heartbeat.Enabled = true;
         }
 
-        public void OnUpdate(int shiealdAddress, string shieldUID, List<string> dialplan)
+        public void OnUpdate(int shieldAddress, string shieldUID, List<string> dialplan)
         {
             rdaPlusLogger.Log("NETWORK: RDA Head UPDATE received");
         }
@@ -144,7 +144,7 @@ namespace talratec.rdaa.poolrda
             rdaPlusLogger.Log("NETWORK: RDA Head ACTIVATE received");
         }
 
-        public void OnMessage(int myShieldAddress, string messageID, string messageBody)
+        public void OnMessage(int shieldAddress, string messageID, string messageBody)
         {
             rdaPlusLogger.Log("NETWORK: RDA Head MESSAGE received");
         }
@@ -176,9 +176,9 @@ namespace talratec.rdaa.poolrda
                 {
                     // The decimal separator is '.' whatever the locale; unparsable values keep the
                     // old period.
-                    if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double posibleHeartBeatPeriod))
+                    if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double possibleHeartBeatPeriod))
                     {
-                        HeartBeatPeriod = posibleHeartBeatPeriod;
+                        HeartBeatPeriod = possibleHeartBeatPeriod;
                     }
                 }
             }

@@ -7,7 +7,7 @@ namespace talratec.rdaa.rddc
     /// </summary>
     public interface IRDNPListener
     {
-        void OnUpdate(int shiealdAddress, string shieldUID, List<string> dialplan);
+        void OnUpdate(int shieldAddress, string shieldUID, List<string> dialplan);
         void OnConnect(int shieldAddress, string callID, string host, string port, string sessionID, string capabilities);
         void OnRelease(int shieldAddress, string callID, string releaseReason);
         void OnActivate(int shieldAddress, string activityID, string activityCommand);

@@ -17,11 +17,11 @@ namespace talratec.rdaa.rddc
         /// Blocks the calling thread until a socket is connected; retries forever, so this never
         /// returns an unconnected connection.
         /// </summary>
-        public RDDCConnection CreateRDDCConnection(int ShieldAddress, string shieldUID, RDDCConfiguration configuration, IRDNPListener shieldsController, ILogger logger, int delay = 0)
+        public RDDCConnection CreateRDDCConnection(int shieldAddress, string shieldUID, RDDCConfiguration configuration, IRDNPListener listener, ILogger logger, int delay = 0)
         {
 
             var connection = CreateConnection(configuration, logger, delay);
-            return new RDDCConnection(ShieldAddress, shieldUID, connection, Encoding.UTF8, configuration, shieldsController);
+            return new RDDCConnection(shieldAddress, shieldUID, connection, Encoding.UTF8, configuration, listener);
         }
 
 
@@ -32,23 +32,23 @@ namespace talratec.rdaa.rddc
         private Socket Connect(RDDCConfiguration configuration, ILogger logger, int delay = 0)
         {
             var connection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            var addres = configuration.RDDCHost;
+            var address = configuration.RDDCHost;
             // Int32.Parse throws on a null or non-numeric port string, so the port must be
             // validated before this call.
             int port = Int32.Parse(configuration.RDDCPort);
             if (delay == 0)
             {
-                logger.Log("NETWORK: connecting {0}:{1}", addres, port);
+                logger.Log("NETWORK: connecting {0}:{1}", address, port);
                 Thread.Sleep(4000);
                 try
                 {
-                    connection.ConnectAsync(addres, port).Wait();
+                    connection.ConnectAsync(address, port).Wait();
                 }
                 catch (AggregateException e)
                 {
                     // A failed connect's socket is released and comes back unconnected;
                     // CreateConnection tries again.
-                    logger.Log("NETWORK: connect {0}:{1} error ({2})", addres, port, e.InnerException?.Message);
+                    logger.Log("NETWORK: connect {0}:{1} error ({2})", address, port, e.InnerException?.Message);
                     connection.Dispose();
                 }
                 return connection;

@@ -13,7 +13,7 @@ namespace talratec.rdaa.shield
         /// <summary>
         /// Returns a placeholder whose Id and type are both "*".
         /// </summary>
-        public static IShieldAdapter Emtpy()
+        public static IShieldAdapter Empty()
         {
             return new DummyShieldAdapter();
         }

@@ -51,7 +51,7 @@ namespace talratec.rdaa.shield
 
             foreach(var room in dialplan)
             {
-                bool mode = room.Value[2].Equals("1");
+                bool noPhysicalPhone = room.Value[2].Equals("1");
                 Room newRoom;
 
                 // Every room starts with a virtual handset; block codes can only downgrade it to
@@ -62,7 +62,7 @@ namespace talratec.rdaa.shield
                 int dialplanCode = 0;
                 if (int.TryParse(room.Value[3], out dialplanCode))
                 {
-                    if( mode ) { newRoom.phoneProperty.physicalPhone = PhonePropertyEm.NBTYPE_NONE; }
+                    if( noPhysicalPhone ) { newRoom.phoneProperty.physicalPhone = PhonePropertyEm.NBTYPE_NONE; }
                     else { newRoom.phoneProperty.physicalPhone = PhonePropertyEm.NBTYPE_EXIST; }
                     // Block codes override the handset presence set above; e.g. code VIR_PHY
                     // blocks both, even when mode said no physical handset.

@@ -49,9 +49,9 @@ namespace talratec.rdaa.shield
 
         public void ProcessStart()
         {
-            bool processStart = File.Exists("/var/rdos/rdvi-software/shared/Shield_detector");
+            bool detectorExists = File.Exists("/var/rdos/rdvi-software/shared/Shield_detector");
 
-            if (processStart)
+            if (detectorExists)
             {                
                 this.process.EnableRaisingEvents = false;
                 this.process.Start();
@@ -85,26 +85,26 @@ namespace talratec.rdaa.shield
         {
             string[] stdoutMessageSplit = stdoutMessage.Split(Environment.NewLine);
 
-            foreach (string interface_answer in stdoutMessageSplit)
+            foreach (string line in stdoutMessageSplit)
             {
-                if (interface_answer.ToLowerInvariant().Trim().Contains("address"))
+                if (line.ToLowerInvariant().Trim().Contains("address"))
                 {
                     this.isMultiShield = true;  // multishield Shield 3.0
                     return true;
                 }
             }
 
-            foreach (string interface_answer in stdoutMessageSplit)
+            foreach (string line in stdoutMessageSplit)
             {                
                 // A line without ": " yields one element, so param[1] would throw unless the first
                 // part is not "shield".
-                string[] param = interface_answer.Split(": ");
+                string[] param = line.Split(": ");
 
-                if(param[0].ToLowerInvariant().Trim() == "shield" && Int32.TryParse(param[1].Trim(), out int i_Version))
+                if(param[0].ToLowerInvariant().Trim() == "shield" && Int32.TryParse(param[1].Trim(), out int version))
                 {
                     // Version is compared as an integer; e.g. "Shield: 30" qualifies and "Shield:
                     // 20" does not.
-                    if (i_Version >= 30)
+                    if (version >= 30)
                     {
                         return true;
                     }

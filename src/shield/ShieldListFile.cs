@@ -52,7 +52,7 @@ namespace talratec.rdaa.shield
         /// Returns the index of the first board with the same Address, or -1; other fields are
         /// ignored.
         /// </summary>
-        private int RDAHardwareShieldEquals(List<RDAHardwareShield> rdaHardwareShields1, RDAHardwareShield rdaHardwareShield2)
+        private int IndexOfRDAHardwareShield(List<RDAHardwareShield> rdaHardwareShields1, RDAHardwareShield rdaHardwareShield2)
         {
             for(int i=0; i < rdaHardwareShields1.Count; i++)
             {
@@ -69,11 +69,11 @@ namespace talratec.rdaa.shield
         /// Addresses are stored as strings, so the integer is compared through ToString; "07" would
         /// not match 7.
         /// </summary>
-        private int RDAHardwareShieldExist(int shieldaAddress, List<RDAHardwareShield> rdaHardwareShields)
+        private int IndexOfRDAHardwareShieldAddress(int shieldAddress, List<RDAHardwareShield> rdaHardwareShields)
         {
             for (int i = 0; i < rdaHardwareShields.Count; i++)
             {
-                if (rdaHardwareShields[i].Address == shieldaAddress.ToString())
+                if (rdaHardwareShields[i].Address == shieldAddress.ToString())
                 {
                     return i;
                 }
@@ -182,7 +182,7 @@ namespace talratec.rdaa.shield
             int index = 0;
             // Boards are matched by address, so a second board at the same address replaces the
             // first.
-            if((index = RDAHardwareShieldEquals( rdaHardware.Shields, rdaHardwareShield )) < 0 )
+            if((index = IndexOfRDAHardwareShield( rdaHardware.Shields, rdaHardwareShield )) < 0 )
             {
                 rdaHardware.Shields.Add(rdaHardwareShield);
             }
@@ -215,7 +215,7 @@ namespace talratec.rdaa.shield
                 RDAHardware rdaHardware = new RDAHardware();
                 rdaHardware = rdaHardware1;
                 int index = 0;
-                if((index = RDAHardwareShieldExist( address, rdaHardware.Shields )) >= 0)
+                if((index = IndexOfRDAHardwareShieldAddress( address, rdaHardware.Shields )) >= 0)
                 {
                     rdaHardware.Shields.Remove(rdaHardware.Shields[index]);
                     WriteRDAHardwareToFile(rdaHardware);

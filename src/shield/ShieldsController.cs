@@ -54,9 +54,9 @@ namespace talratec.rdaa.shield
             this.IsShield3x = shield3x;
         }
 
-        public void SetSTMDriverModule(ISTMDriverModule shieldCollections)
+        public void SetSTMDriverModule(ISTMDriverModule stmDriverModule)
         {
-            this.stmDriverModule = shieldCollections;
+            this.stmDriverModule = stmDriverModule;
         }
 
         /// <summary>
@@ -79,10 +79,10 @@ namespace talratec.rdaa.shield
         /// <summary>
         /// Обрабатывает запросы на обновление диал плана представляет его стандартному виду
         /// </summary>
-        /// <param name="shiealdAddress"></param>
+        /// <param name="shieldAddress"></param>
         /// <param name="shieldUID"></param>
         /// <param name="dialplan"></param>
-        public void OnUpdate(int shiealdAddress, string shieldUID, List<string> dialplan)
+        public void OnUpdate(int shieldAddress, string shieldUID, List<string> dialplan)
         {
             StringBuilder strdialplan = new StringBuilder();
             Dictionary<string, string[]> localdialplan = new Dictionary<string, string[]>();
@@ -104,8 +104,8 @@ namespace talratec.rdaa.shield
                 }
                 strdialplan.AppendFormat("{0} ", item);
             }
-            logger.Log("NETWORK: UPDATE received for Shield {0}", shiealdAddress);
-            poolShields.LoggerShield(shiealdAddress).Log("NETWORK: UPDATE received {0} item(s) : {1}", dialplan.Count, strdialplan.ToString());
+            logger.Log("NETWORK: UPDATE received for Shield {0}", shieldAddress);
+            poolShields.LoggerShield(shieldAddress).Log("NETWORK: UPDATE received {0} item(s) : {1}", dialplan.Count, strdialplan.ToString());
 
 
             this.shieldCollections.Shield(shieldUID).SetDialplan(localdialplan);
@@ -120,7 +120,7 @@ namespace talratec.rdaa.shield
             }
             else
             {//можно передать диалплан на шилд
-                stmDriverModule.SendDialplan(shiealdAddress);
+                stmDriverModule.SendDialplan(shieldAddress);
             }
         }
 
@@ -140,11 +140,11 @@ namespace talratec.rdaa.shield
                 return;
             }
             // The per-shield call lock serialises every change of the shield's call state.
-            lock (poolShields.address(shieldAddress).callLock)
+            lock (poolShields.Element(shieldAddress).callLock)
             {
                 // A CONNECT for a call that is no longer current on this shield is ignored, so a
                 // late answer cannot attach the dispatcher to a newer call.
-                if (!poolShields.address(shieldAddress).callID.Equals(callID))
+                if (!poolShields.Element(shieldAddress).callID.Equals(callID))
                 {
                     return;
                 }
@@ -154,7 +154,7 @@ namespace talratec.rdaa.shield
                 // Port must be a decimal integer or Int32.Parse throws here inside the lock.
                 // Push-to-talk is enabled only when the capabilities text contains the exact token
                 // "ptt;", so "ptt" at the end without a semicolon does not count.
-                poolShields.address(shieldAddress).OnPickup(host, Int32.Parse(port), (capabilities.IndexOf("ptt;") == -1) ? false : true, sessionID);
+                poolShields.Element(shieldAddress).OnPickup(host, Int32.Parse(port), (capabilities.IndexOf("ptt;") == -1) ? false : true, sessionID);
 
                 // The shield object is switched to the dispatcher's audio endpoint before the
                 // driver is told to pick up, so audio has a destination when the line opens.
@@ -176,16 +176,16 @@ namespace talratec.rdaa.shield
             }
 
 
-            lock (poolShields.address(shieldAddress).callLock)
+            lock (poolShields.Element(shieldAddress).callLock)
             {
                 // An empty callID means no call is active; a RELEASE arriving then, or for another
                 // call ID, is dropped without touching the driver.
-                if (String.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
+                if (String.IsNullOrEmpty(poolShields.Element(shieldAddress).callID))
                 {
                     return;
                 }
 
-                if (!poolShields.address(shieldAddress).callID.Equals(callID))
+                if (!poolShields.Element(shieldAddress).callID.Equals(callID))
                 {
                     return;
                 }
@@ -196,7 +196,7 @@ namespace talratec.rdaa.shield
                 stmDriverModule.Drop(shieldAddress);
 
                 poolShields.LoggerShield(shieldAddress).Log("NETWORK: RELEASE received {0} {1} on connected", callID, releaseReason);
-                poolShields.address(shieldAddress).OnDrop(false);
+                poolShields.Element(shieldAddress).OnDrop(false);
             }
         }
 
@@ -214,7 +214,7 @@ namespace talratec.rdaa.shield
             }
             poolShields.LoggerShield(shieldAddress).Log("NETWORK: MESSAGE received {0} {1}", messageID, messageBody);
 
-            lock (poolShields.address(shieldAddress))
+            lock (poolShields.Element(shieldAddress))
             {
                 // The message is delivered on a pool task so the network listener thread is not
                 // held while the driver talks to the panel. The outer lock only covers starting
@@ -222,7 +222,7 @@ namespace talratec.rdaa.shield
                 // shield.
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).messageID)
+                    lock (poolShields.Element(shieldAddress).messageID)
                     {
                         stmDriverModule.Message(messageBody, shieldAddress);
                     }
@@ -251,11 +251,11 @@ namespace talratec.rdaa.shield
                 // feedback is sent only after the driver call returns.
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callLock)
+                    lock (poolShields.Element(shieldAddress).callLock)
                     {
                         stmDriverModule.Open(shieldAddress);
 
-                        poolShields.address(shieldAddress).FeedbackActivated(activityID, "opendoor_complete");
+                        poolShields.Element(shieldAddress).FeedbackActivated(activityID, "opendoor_complete");
                         poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATED sent : {0} {1}", activityID, "opendoor_complete");
                     }
                 });
@@ -279,11 +279,11 @@ namespace talratec.rdaa.shield
 
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callLock)
+                    lock (poolShields.Element(shieldAddress).callLock)
                     {
                         stmDriverModule.OpenRel(shieldAddress, relNumber);
 
-                        poolShields.address(shieldAddress).FeedbackActivated(activityID, "openrel" + relNumber.ToString() + "_complete");
+                        poolShields.Element(shieldAddress).FeedbackActivated(activityID, "openrel" + relNumber.ToString() + "_complete");
                         poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATED sent : {0} {1}", activityID, "openrel" + relNumber.ToString() + "_complete");
                     }
                 });
@@ -292,11 +292,11 @@ namespace talratec.rdaa.shield
             {
                 Task.Factory.StartNew(() =>
                 {
-                    lock (poolShields.address(shieldAddress).callLock)
+                    lock (poolShields.Element(shieldAddress).callLock)
                     {
                         stmDriverModule.AlarmModeOn(shieldAddress);
 
-                        poolShields.address(shieldAddress).FeedbackActivated(activityID, "alarm_complete");
+                        poolShields.Element(shieldAddress).FeedbackActivated(activityID, "alarm_complete");
                         poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATED sent : {0} {1}", activityID, "alarm_complete");
                     }
                 });
@@ -308,18 +308,18 @@ namespace talratec.rdaa.shield
                     // Cancel is honoured only for a shield whose configuration set privileged-mode
                     // to true; otherwise a failure feedback is sent so the dispatcher still gets
                     // an answer.
-                    if (poolShields.address(shieldAddress).shieldData.IsPrivilegedMode)
+                    if (poolShields.Element(shieldAddress).shieldData.IsPrivilegedMode)
                     {
                         // Setting this process-wide event affects the whole agent, not just this
                         // shield.
                         RDAA.m_CancelSignaled.Set();
 
-                        poolShields.address(shieldAddress).FeedbackActivated(activityID, "cancelsignal_complete");
+                        poolShields.Element(shieldAddress).FeedbackActivated(activityID, "cancelsignal_complete");
                         poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATED sent : {0} {1}", activityID, "cancelsignal_complete");
                     }
                     else
                     {
-                        poolShields.address(shieldAddress).FeedbackActivated(activityID, "cancelsignal_failed");
+                        poolShields.Element(shieldAddress).FeedbackActivated(activityID, "cancelsignal_failed");
                         poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATED sent : {0} {1}", activityID, "cancelsignal_failed (priveleged mode flag not set)");
                     }
                 });
@@ -340,7 +340,7 @@ namespace talratec.rdaa.shield
 
             if (poolShields.IsAddressExist(shieldAddress))
             {
-                poolShields.address(shieldAddress).ConnectionClose();
+                poolShields.Element(shieldAddress).ConnectionClose();
             }
         }
 
@@ -360,11 +360,11 @@ namespace talratec.rdaa.shield
             // remaining items are skipped.
             string[] settings = configureString.Split(";", StringSplitOptions.RemoveEmptyEntries);
 
-            bool isDrverVersionChanged = false;
+            bool isDriverRestartRequired = false;
 
             // The adapter UID is taken from the pool entry, so this assumes the shield address is
             // already in the pool; there is no existence check here.
-            string adapterUID = poolShields.address(shieldAddress).shieldData.AdapterUID;
+            string adapterUID = poolShields.Element(shieldAddress).shieldData.AdapterUID;
 
             foreach (string item in settings)
             {
@@ -387,7 +387,7 @@ namespace talratec.rdaa.shield
                             }
                             else
                             {
-                                isDrverVersionChanged = true;
+                                isDriverRestartRequired = true;
                             }
                         }
                         break;
@@ -431,7 +431,7 @@ namespace talratec.rdaa.shield
                 }
             }
             // Restart drops all active calls on all shields, not only this one.
-            if (isDrverVersionChanged)
+            if (isDriverRestartRequired)
             {
                 StartSTMDriverModule();
             }
@@ -451,24 +451,24 @@ namespace talratec.rdaa.shield
             }
             poolShields.LoggerShield(shieldAddress).Log("NETWORK: VIDEOSOURCES received");
 
-            poolShields.address(shieldAddress).rdva.Start();
+            poolShields.Element(shieldAddress).rdva.Start();
         }
 
         public void OnRDDCConnectionError(int shieldAddress, string errorMessage)
         {
             // Heartbeat state is reported as false when the shield is not in the pool.
-            bool HeartBeat = false;
+            bool heartbeatEnabled = false;
             if (poolShields.IsAddressExist(shieldAddress))
             {
-                HeartBeat = poolShields.address(shieldAddress).heartbeat.Enabled;
+                heartbeatEnabled = poolShields.Element(shieldAddress).heartbeat.Enabled;
             }
 
-            poolShields.LoggerShield(shieldAddress).Log("NETWORK: ConnectionError={0}. HeartBeatModule = {1}", errorMessage, HeartBeat);
+            poolShields.LoggerShield(shieldAddress).Log("NETWORK: ConnectionError={0}. HeartBeatModule = {1}", errorMessage, heartbeatEnabled);
         }
 
         public void OnHeartBeat(int shieldAddress, string id, string argument)
         {
-            poolShields.address(shieldAddress).heartbeat.UpdateResponseTime();
+            poolShields.Element(shieldAddress).heartbeat.UpdateResponseTime();
         }
 
         public void OnInformation(int shieldAddress, string id, string argument)
@@ -503,7 +503,7 @@ namespace talratec.rdaa.shield
                 builder.Append(" ");
             }
 
-            poolShields.address(shieldAddress).rddc.Leases(builder.ToString());
+            poolShields.Element(shieldAddress).rddc.Leases(builder.ToString());
         }
 
         public void OnState(int shieldAddress)
@@ -516,7 +516,7 @@ namespace talratec.rdaa.shield
             // The state reply is "1;" when the DHCP lease file exists and "0;" otherwise.
             state.Append(dhcpLeasesFileExist ? 1 : 0).Append(";");
 
-            poolShields.address(shieldAddress).rddc.State(state.ToString());
+            poolShields.Element(shieldAddress).rddc.State(state.ToString());
         }
 
         /// <summary>
@@ -560,24 +560,24 @@ namespace talratec.rdaa.shield
                 {
                     RDAA.m_LEDIndicator.Set(led.States.FAST);
 
-                    RDDCConfiguration ldCfg;
+                    RDDCConfiguration rddcConfiguration;
                     while (true)
                     {
-                        ldCfg = rdbaService.Register(adapterUID, shieldAddress, IsMultiShield);
+                        rddcConfiguration = rdbaService.Register(adapterUID, shieldAddress, IsMultiShield);
 
-                        if (ldCfg.RDDCHost == null)
+                        if (rddcConfiguration.RDDCHost == null)
                         {
                             logger.Log("RDAA: " + adapterUID + ": RDDC_HOST_ADDRESS is not set. Repeated registration");
                             Thread.Sleep(5000);
                             continue;
                         }
-                        if (ldCfg.RDDCPort == null)
+                        if (rddcConfiguration.RDDCPort == null)
                         {
                             logger.Log("RDAA: " + adapterUID + ": RDDC_HOST_PORT is not set. Repeated registration");
                             Thread.Sleep(5000);
                             continue;
                         }
-                        if (ldCfg.PrivateKey == null)
+                        if (rddcConfiguration.PrivateKey == null)
                         {
                             logger.Log("RDAA: " + adapterUID + ": Private key is not defined. Repeated registration");
                             Thread.Sleep(5000);
@@ -585,7 +585,7 @@ namespace talratec.rdaa.shield
                         }
                         break;
                     }
-                    this.shieldCollections.Shield(adapterUID).RddcConfiguration = ldCfg;
+                    this.shieldCollections.Shield(adapterUID).RddcConfiguration = rddcConfiguration;
                 }
                 else
                 {
@@ -597,10 +597,10 @@ namespace talratec.rdaa.shield
 
                 // If the same adapter reconnects on a different address, its old pool entry is
                 // removed so one adapter never occupies two addresses.
-                int ldOldAdressShield = poolShields.GetAddressExist(adapterUID);
-                if (ldOldAdressShield >= 0 && ldOldAdressShield != shieldAddress)
+                int oldShieldAddress = poolShields.GetAddressExist(adapterUID);
+                if (oldShieldAddress >= 0 && oldShieldAddress != shieldAddress)
                 {
-                    RemoveShieldInPool(ldOldAdressShield);
+                    RemoveShieldInPool(oldShieldAddress);
                 }
 
                 if (poolShields.IsAddressExist(shieldAddress))
@@ -609,7 +609,7 @@ namespace talratec.rdaa.shield
                     // same chip reconnecting keeps its entry: any call in progress is dropped,
                     // dialplan and intercom type are resent when the driver supports it, and
                     // versions are reported again without restarting the shield object.
-                    if (poolShields.address(shieldAddress).shieldData.ChipID != chipID)
+                    if (poolShields.Element(shieldAddress).shieldData.ChipID != chipID)
                     {
                         RemoveShieldInPool(shieldAddress);
                     }
@@ -673,7 +673,7 @@ namespace talratec.rdaa.shield
 
                 // Start runs last so the shield only begins work once it is in the pool with its
                 // configuration in place.
-                poolShields.address(shieldAddress).Start();
+                poolShields.Element(shieldAddress).Start();
                 RDAA.m_LEDIndicator.Set(led.States.UPMIN);
             }
         }
@@ -689,9 +689,9 @@ namespace talratec.rdaa.shield
             {
                 if (poolShields.IsAddressExist(shieldAddress))
                 {
-                    if (!string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
+                    if (!string.IsNullOrEmpty(poolShields.Element(shieldAddress).callID))
                     {
-                        poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DROP accepted call {0} released", poolShields.address(shieldAddress).callID);
+                        poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DROP accepted call {0} released", poolShields.Element(shieldAddress).callID);
                     }
                     poolShields.Remove(shieldAddress);
                 }
@@ -712,10 +712,10 @@ namespace talratec.rdaa.shield
                 return;
             }
 
-            lock (poolShields.address(shieldAddress).callLock)
+            lock (poolShields.Element(shieldAddress).callLock)
             {
-                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: MESSAGE accepted {0}", poolShields.address(shieldAddress).messageID);
-                poolShields.address(shieldAddress).OnMessage(messageBody);
+                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: MESSAGE accepted {0}", poolShields.Element(shieldAddress).messageID);
+                poolShields.Element(shieldAddress).OnMessage(messageBody);
             }
         }
 
@@ -727,16 +727,16 @@ namespace talratec.rdaa.shield
                 return;
             }
 
-            lock (poolShields.address(shieldAddress).callLock)
+            lock (poolShields.Element(shieldAddress).callLock)
             {
-                if (string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
+                if (string.IsNullOrEmpty(poolShields.Element(shieldAddress).callID))
                 {
                     poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DROP ignored no call in progress");
                     return;
                 }
 
-                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DROP accepted call {0} released", poolShields.address(shieldAddress).callID);
-                poolShields.address(shieldAddress).OnDrop(true);
+                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DROP accepted call {0} released", poolShields.Element(shieldAddress).callID);
+                poolShields.Element(shieldAddress).OnDrop(true);
             }
         }
 
@@ -763,7 +763,7 @@ namespace talratec.rdaa.shield
 
             // A new dial on a busy shield first drops the current call; the 500 ms pause gives the
             // drop time to complete before the new call is set up.
-            if (!string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
+            if (!string.IsNullOrEmpty(poolShields.Element(shieldAddress).callID))
             {
                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1}, another call in progres, dropped", dialed, intercomIndex);
                 OnDrop(shieldAddress);
@@ -772,15 +772,15 @@ namespace talratec.rdaa.shield
             }
 
 
-            PhoneProperty pnProp = poolShields.address(shieldAddress).shieldData.GetPhoneProperty(dialed);
+            PhoneProperty pnProp = poolShields.Element(shieldAddress).shieldData.GetPhoneProperty(dialed);
             {
                 // Blocked and unknown numbers still go through OnCall with room "unknown" so the
                 // attempt is recorded in call history, but no dispatcher call is made.
                 if (pnProp.virtualPhone == PhonePropertyEm.NBTYPE_BLOCK)
                 {
                     poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} known, virtual call is disabled, ignored", dialed, intercomIndex);
-                    poolShields.address(shieldAddress).OnCall(dialed, "unknown", intercomIndex);
-                    poolShields.LoggerShield(shieldAddress).Log("NETWORK: SAVE CALL HISTORY {0} {1} {2}", poolShields.address(shieldAddress).callID, dialed, intercomIndex);
+                    poolShields.Element(shieldAddress).OnCall(dialed, "unknown", intercomIndex);
+                    poolShields.LoggerShield(shieldAddress).Log("NETWORK: SAVE CALL HISTORY {0} {1} {2}", poolShields.Element(shieldAddress).callID, dialed, intercomIndex);
                     return;
                 }
                 else
@@ -789,11 +789,11 @@ namespace talratec.rdaa.shield
                     {
                         if (pnProp.physicalPhone == PhonePropertyEm.NBTYPE_EXIST)
                         {
-                            lock (poolShields.address(shieldAddress).callLock)
+                            lock (poolShields.Element(shieldAddress).callLock)
                             {
                                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} known enabled hasphone", dialed, intercomIndex);
-                                poolShields.address(shieldAddress).OnCall(dialed, poolShields.address(shieldAddress).shieldData.GetRoomWithShift(dialed), intercomIndex);
-                                poolShields.LoggerShield(shieldAddress).Log("NETWORK: CALL SETUP {0} {1} {2} {3}", poolShields.address(shieldAddress).shieldData.GetRoomWithShift(dialed), poolShields.address(shieldAddress).callID, dialed, intercomIndex);
+                                poolShields.Element(shieldAddress).OnCall(dialed, poolShields.Element(shieldAddress).shieldData.GetRoomWithShift(dialed), intercomIndex);
+                                poolShields.LoggerShield(shieldAddress).Log("NETWORK: CALL SETUP {0} {1} {2} {3}", poolShields.Element(shieldAddress).shieldData.GetRoomWithShift(dialed), poolShields.Element(shieldAddress).callID, dialed, intercomIndex);
                             }
                         }
                         else
@@ -801,20 +801,20 @@ namespace talratec.rdaa.shield
                             // The apartment has no handset, so pickup and door open from the
                             // physical phone are ignored for this call and only the dispatcher can
                             // answer it.
-                            lock (poolShields.address(shieldAddress).callLock)
+                            lock (poolShields.Element(shieldAddress).callLock)
                             {
                                 poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} known enabled nophone", dialed, intercomIndex);
-                                poolShields.address(shieldAddress).ignorePickupAndOpenFromPhysicalPhone = true;
-                                poolShields.address(shieldAddress).OnCall(dialed, poolShields.address(shieldAddress).shieldData.GetRoomWithShift(dialed), intercomIndex);
-                                poolShields.LoggerShield(shieldAddress).Log("NETWORK: CALL SETUP {0} {1} {2} {3}", poolShields.address(shieldAddress).shieldData.GetRoomWithShift(dialed), poolShields.address(shieldAddress).callID, dialed, intercomIndex);
+                                poolShields.Element(shieldAddress).ignorePickupAndOpenFromPhysicalPhone = true;
+                                poolShields.Element(shieldAddress).OnCall(dialed, poolShields.Element(shieldAddress).shieldData.GetRoomWithShift(dialed), intercomIndex);
+                                poolShields.LoggerShield(shieldAddress).Log("NETWORK: CALL SETUP {0} {1} {2} {3}", poolShields.Element(shieldAddress).shieldData.GetRoomWithShift(dialed), poolShields.Element(shieldAddress).callID, dialed, intercomIndex);
                             }
                         }
                     }
                     else
                     {
                         poolShields.LoggerShield(shieldAddress).Log("INTERCOM: DIAL {0} {1} unknown ignored", dialed, intercomIndex);
-                        poolShields.address(shieldAddress).OnCall(dialed, "unknown", intercomIndex);
-                        poolShields.LoggerShield(shieldAddress).Log("NETWORK: SAVE CALL HISTORY {0} {1} {2}", poolShields.address(shieldAddress).callID, dialed, intercomIndex);
+                        poolShields.Element(shieldAddress).OnCall(dialed, "unknown", intercomIndex);
+                        poolShields.LoggerShield(shieldAddress).Log("NETWORK: SAVE CALL HISTORY {0} {1} {2}", poolShields.Element(shieldAddress).callID, dialed, intercomIndex);
                         return;
                     }
                 }
@@ -832,9 +832,9 @@ namespace talratec.rdaa.shield
                 logger.Log("ERROR: INTERCOM: OnPickup: Shield address {0} does not exist", shieldAddress);
                 return;
             }
-            lock (poolShields.address(shieldAddress).callLock)
+            lock (poolShields.Element(shieldAddress).callLock)
             {
-                if (string.IsNullOrEmpty(poolShields.address(shieldAddress).callID))
+                if (string.IsNullOrEmpty(poolShields.Element(shieldAddress).callID))
                 {
                     poolShields.LoggerShield(shieldAddress).Log("INTERCOM: PICKUP ignored, no call in progress");
                     return;
@@ -842,14 +842,14 @@ namespace talratec.rdaa.shield
 
                 // Set when the dialled apartment has no physical phone; a pickup signal from the
                 // line is then ignored.
-                if (poolShields.address(shieldAddress).ignorePickupAndOpenFromPhysicalPhone)
+                if (poolShields.Element(shieldAddress).ignorePickupAndOpenFromPhysicalPhone)
                 {
                     poolShields.LoggerShield(shieldAddress).Log("INTERCOM: PICKUP ignored (IgnorePickupAndOpenFromPhysicalPhone is set), call in progress");
                     return;
                 }
 
-                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: PICKUP accepted call {0} released", poolShields.address(shieldAddress).callID);
-                poolShields.address(shieldAddress).OnPickupPhysic();
+                poolShields.LoggerShield(shieldAddress).Log("INTERCOM: PICKUP accepted call {0} released", poolShields.Element(shieldAddress).callID);
+                poolShields.Element(shieldAddress).OnPickupPhysic();
             }
         }
 
@@ -862,7 +862,7 @@ namespace talratec.rdaa.shield
             }
 
             poolShields.LoggerShield(shieldAddress).Log("INTERCOM: KEYOPEN {0} detect", dialed);
-            poolShields.address(shieldAddress).OnKeyOpen(dialed);
+            poolShields.Element(shieldAddress).OnKeyOpen(dialed);
         }
 
         public void OnOpenDetected(int shieldAddress)
@@ -920,7 +920,7 @@ namespace talratec.rdaa.shield
                 // "10" is the intercom type returned for an address that is not in the pool.
                 return "10";
             }
-            return this.poolShields.address(shieldAddress).shieldData.IntercomType;
+            return this.poolShields.Element(shieldAddress).shieldData.IntercomType;
         }
 
 
@@ -930,7 +930,7 @@ namespace talratec.rdaa.shield
             {
                 return new List<string>();
             }
-            return this.poolShields.address(shieldAddress).shieldData.GetListRoomVirtual();
+            return this.poolShields.Element(shieldAddress).shieldData.GetListRoomVirtual();
         }
 
         public List<string> GetRoomsBlack(int shieldAddress)
@@ -939,12 +939,12 @@ namespace talratec.rdaa.shield
             {
                 return new List<string>();
             }
-            return this.poolShields.address(shieldAddress).shieldData.GetListRoomBlack();
+            return this.poolShields.Element(shieldAddress).shieldData.GetListRoomBlack();
         }
 
         public string GetVideoSource(string adapterID)
         {
-            return rdbaService.GetVideSources(adapterID);
+            return rdbaService.GetVideoSources(adapterID);
         }
 
         private void PushShieldDataRDBA(int shieldAddress, string adapterUID)

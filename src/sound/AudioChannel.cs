@@ -57,7 +57,7 @@ namespace talratec.rdaa.sound
         public int m_SoundReaderVolume = 50;
         public int m_SoundWriterVolume = 50;
         private bool m_Stopped = false;
-        private bool m_PTTModeIsSuppored = false;
+        private bool m_PTTModeIsSupported = false;
         private DateTime m_RemoteMicOnTime = DateTime.Now;
 
         private int m_PollTime = 5000;
@@ -130,7 +130,7 @@ namespace talratec.rdaa.sound
             m_BytesSent = 0;
             m_ReceiveErrorCount = 0;
             m_SendErrorCount = 0;
-            m_PTTModeIsSuppored = PTTModeIsSupported;
+            m_PTTModeIsSupported = PTTModeIsSupported;
             m_Restart = true;
             m_RemoteMicOnTime = DateTime.Now - TimeSpan.FromMilliseconds(Configuration.AudioPTTPause);
             m_RemoteEP = new IPEndPoint(IPAddress.Parse(address), port);
@@ -210,23 +210,23 @@ namespace talratec.rdaa.sound
                 m_Decryptor = null;
             }
             Process[] processes = Process.GetProcesses();
-            foreach (Process ffmpeg in processes)
+            foreach (Process process in processes)
             {
                 try
                 {
-                    if (ffmpeg.ProcessName.ToLowerInvariant().StartsWith("aplay") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("arecord") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("amixer") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("playback") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("record"))
+                    if (process.ProcessName.ToLowerInvariant().StartsWith("aplay") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("arecord") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("amixer") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("playback") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("record"))
                     {
-                        ffmpeg.Kill();
+                        process.Kill();
                     }
-                    else if (ffmpeg.ProcessName.ToLowerInvariant().StartsWith("ffmpeg"))
+                    else if (process.ProcessName.ToLowerInvariant().StartsWith("ffmpeg"))
                     {
-                        if (!RTSPProxyChannel.CheckProcessByID(ffmpeg.Id))
+                        if (!RTSPProxyChannel.CheckProcessByID(process.Id))
                         {
-                            ffmpeg.Kill();
+                            process.Kill();
                         }
                     }
                 }
@@ -252,21 +252,21 @@ namespace talratec.rdaa.sound
             m_VolumeMixerControl?.Stop();
             m_Stopped = true;
             Process[] processes = Process.GetProcesses();
-            foreach (Process ffmpeg in processes)
+            foreach (Process process in processes)
             {
                 try
                 {
-                    if (ffmpeg.ProcessName.ToLowerInvariant().StartsWith("aplay") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("arecord") ||
-                        ffmpeg.ProcessName.ToLowerInvariant().StartsWith("amixer"))
+                    if (process.ProcessName.ToLowerInvariant().StartsWith("aplay") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("arecord") ||
+                        process.ProcessName.ToLowerInvariant().StartsWith("amixer"))
                     {
-                        ffmpeg.Kill();
+                        process.Kill();
                     }
-                    else if (ffmpeg.ProcessName.ToLowerInvariant().StartsWith("ffmpeg"))
+                    else if (process.ProcessName.ToLowerInvariant().StartsWith("ffmpeg"))
                     {
-                        if (!RTSPProxyChannel.CheckProcessByID(ffmpeg.Id))
+                        if (!RTSPProxyChannel.CheckProcessByID(process.Id))
                         {
-                            ffmpeg.Kill();
+                            process.Kill();
                         }
                     }
                 }
@@ -380,18 +380,18 @@ namespace talratec.rdaa.sound
                         int length = m_LocalSocket.Receive(m_LocalBuffer, SocketFlags.None);
                         if (length > 0 && m_LocalBuffer[0] == 0xFF && (m_LocalBuffer[1] & 0xF0) == 0xF0 && m_RemoteEP.Port != 0)
                         {
-                            byte[] PTTOn = PTTOffSignature;
-                            if (!Configuration.AudioPTTMode || (Configuration.AudioPTTMode && !m_PTTModeIsSuppored) || (DateTime.Now - m_RemoteMicOnTime).TotalMilliseconds > Configuration.AudioPTTPause)
+                            byte[] packet = PTTOffSignature;
+                            if (!Configuration.AudioPTTMode || (Configuration.AudioPTTMode && !m_PTTModeIsSupported) || (DateTime.Now - m_RemoteMicOnTime).TotalMilliseconds > Configuration.AudioPTTPause)
                             {
                                 byte[] bytes = new byte[length - 7];
                                 System.Buffer.BlockCopy(m_LocalBuffer, 7, bytes, 0, length - 7);
-                                PTTOn = bytes;
+                                packet = bytes;
                             }
                             if (m_Encryptor != null)
                             {
-                                PTTOn = m_Encryptor.TransformFinalBlock(PTTOn, 0, PTTOn.Length);
+                                packet = m_Encryptor.TransformFinalBlock(packet, 0, packet.Length);
                             }
-                            m_BytesSent += m_RemoteSocket.SendTo(PTTOn, SocketFlags.None, m_RemoteEP);
+                            m_BytesSent += m_RemoteSocket.SendTo(packet, SocketFlags.None, m_RemoteEP);
                         }
                     }
                 }

@@ -49,7 +49,7 @@ namespace talratec.rdaa.sound
             try
             {
                 int voiceProbIndex = 0;
-                int noiseRtprprtprpIndex = line.LastIndexOf("#");
+                int noiseProbIndex = line.LastIndexOf("#");
                 voiceProbIndex = line.LastIndexOf("+");
             }
             catch (Exception)

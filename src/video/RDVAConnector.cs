@@ -330,7 +330,7 @@ namespace talratec.rdaa.video
         /// Builds the channel parameters from one descriptor. Any missing required field or wrong
         /// type is caught, logged, and gives false with every output set to null.
         /// </summary>
-        private bool TryGetVideoSourceData(JObject videoSource, out string sourceAddress, out string destinationAddress, out string destrinationID, out string configuration)
+        private bool TryGetVideoSourceData(JObject videoSource, out string sourceAddress, out string destinationAddress, out string destinationID, out string configuration)
         {
             try
             {
@@ -355,7 +355,7 @@ namespace talratec.rdaa.video
                 // Worked example: adapterId "a1", privateKey "k", rdva uri "host" gives
                 // "a1:k@host:554", with the port fixed at 554.
                 destinationAddress = string.Format("{0}:{1}@{2}:554", adapterId, privateKey, destinationURI);
-                destrinationID = videoSourceID;
+                destinationID = videoSourceID;
                 // Optional. An absent "configuration" gives null, which string.Format renders as
                 // empty in the channel key.
                 configuration = videoSource["configuration"]?.Value<string>();
@@ -392,7 +392,7 @@ namespace talratec.rdaa.video
 
                 sourceAddress = null;
                 destinationAddress = null;
-                destrinationID = null;
+                destinationID = null;
                 configuration = null;
 
                 return false;

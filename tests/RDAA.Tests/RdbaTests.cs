@@ -62,7 +62,7 @@ namespace talratec.rdaa.tests
             adapter.Rdba.Token = "token-2";
             adapter.Rdba.VideoSources = "[{\"uid\":\"cam\"}]";
 
-            Assert.Equal("[{\"uid\":\"cam\"}]", rdba.GetVideSources("uid-5"));
+            Assert.Equal("[{\"uid\":\"cam\"}]", rdba.GetVideoSources("uid-5"));
 
             Assert.Equal(2, adapter.Rdba.Requests.Count(r => r.Path == "/token"));
             Assert.Equal("Bearer token-2", adapter.Rdba.Requests.Last().Authorization);
