@@ -210,9 +210,7 @@ namespace talratec.rdaa.messaging
         {
             try
             {
-                int bytesRead;
-
-                bytesRead = m_TcpSocket.EndReceive(asyncResult, out SocketError socketErrorCode);
+                int bytesRead = m_TcpSocket.EndReceive(asyncResult, out SocketError socketErrorCode);
 
                 if (socketErrorCode == SocketError.Success)
                 {
@@ -223,7 +221,7 @@ namespace talratec.rdaa.messaging
                         while (m_ReceiveBufferPosition > 2)
                         {
                             // Little-endian length. Bytes 0x2C, 0x01 give 0x012C = 300.
-                            int messageLength = (((int)m_ReceiveBuffer[1]) << 8) + ((int)m_ReceiveBuffer[0]);
+                            int messageLength = (m_ReceiveBuffer[1] << 8) + m_ReceiveBuffer[0];
 
                             // The frame is still incomplete. Its bytes stay in place and the next
                             // receive appends after them.

@@ -105,7 +105,7 @@ namespace talratec.rdaa.poolrda
                 }
 
                 break;
-            };
+            }
 
             // Connection creation blocks until connected; heartbeat is built after it because it
             // needs the connection.
@@ -219,7 +219,6 @@ namespace talratec.rdaa.poolrda
         public void PushDataRDBA(RDBAService rdba)
         {
             rdba.SendVersionInfo(RDAA.systemConfiguration, -1, "*", "*", "*", "*", UID);
-            return;
         }
 
 

@@ -5,7 +5,6 @@ using talratec.rdaa.utils;
 using talratec.rdaa.heartbeat;
 using talratec.rdaa.configuration;
 using talratec.rdaa.sound;
-using System.Text;
 
 namespace talratec.rdaa.shield
 {
@@ -42,9 +41,6 @@ namespace talratec.rdaa.shield
         /// </summary>
         public void SetDialplan(Dictionary<string, string[]> dialplan)
         {
-            StringBuilder pass = new StringBuilder();
-            StringBuilder vass = new StringBuilder();
-
             // The dialplan replaces all previous rooms; entries with a non-numeric code are
             // dropped rather than kept.
             rooms.Clear();

@@ -655,7 +655,7 @@ namespace talratec.rdaa.shield
                         gpioModule.Call("1 4 0");
                     }
                     // PTT mode is enabled when capabilities contain "ptt;".
-                    audioChannel.Connect(host, audioPort, capabilities.IndexOf("ptt;") == -1 ? false : true);
+                    audioChannel.Connect(host, audioPort, capabilities.IndexOf("ptt;") != -1);
                     isCallConnected = true;
                     audioChannel.Engage(sessionID);
                 }

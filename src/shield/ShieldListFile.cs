@@ -206,14 +206,12 @@ namespace talratec.rdaa.shield
 
             if (!string.IsNullOrEmpty(rdaHardwareJsonString))
             {
-                RDAHardware rdaHardware1 = JsonSerializer.Deserialize<RDAHardware>(rdaHardwareJsonString);
-                if( rdaHardware1 == null )
+                RDAHardware rdaHardware = JsonSerializer.Deserialize<RDAHardware>(rdaHardwareJsonString);
+                if( rdaHardware == null )
                 {
                     return;
                 }
 
-                RDAHardware rdaHardware = new RDAHardware();
-                rdaHardware = rdaHardware1;
                 int index = 0;
                 if((index = IndexOfRDAHardwareShieldAddress( address, rdaHardware.Shields )) >= 0)
                 {

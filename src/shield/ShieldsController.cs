@@ -154,7 +154,7 @@ namespace talratec.rdaa.shield
                 // Port must be a decimal integer or Int32.Parse throws here inside the lock.
                 // Push-to-talk is enabled only when the capabilities text contains the exact token
                 // "ptt;", so "ptt" at the end without a semicolon does not count.
-                poolShields.Element(shieldAddress).OnPickup(host, Int32.Parse(port), (capabilities.IndexOf("ptt;") == -1) ? false : true, sessionID);
+                poolShields.Element(shieldAddress).OnPickup(host, Int32.Parse(port), capabilities.IndexOf("ptt;") != -1, sessionID);
 
                 // The shield object is switched to the dispatcher's audio endpoint before the
                 // driver is told to pick up, so audio has a destination when the line opens.

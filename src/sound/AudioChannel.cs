@@ -455,13 +455,13 @@ namespace talratec.rdaa.sound
             int ChannelConfiguration = 1;  //MPEG-4 Audio Channel Configuration. 1 Channel front-center
             int SamplingIndex = 4;  //44100 Hz
             // fill in ADTS data
-            packet[0] = (byte)0xFF;
-            packet[1] = (byte)0xF1;
+            packet[0] = 0xFF;
+            packet[1] = 0xF1;
             packet[2] = (byte)(((Profile - 1) << 6) + (SamplingIndex << 2) + (ChannelConfiguration >> 2));
             packet[3] = (byte)(((ChannelConfiguration & 3) << 6) + (packetLength >> 11));
             packet[4] = (byte)((packetLength & 0x7FF) >> 3);
             packet[5] = (byte)(((packetLength & 7) << 5) + 0x1F);
-            packet[6] = (byte)0xFC;
+            packet[6] = 0xFC;
         }
     }
 }

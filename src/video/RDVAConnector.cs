@@ -69,7 +69,7 @@ namespace talratec.rdaa.video
         /// </summary>
         private void GetVideoSources()
         {
-            if (VideoSourcesTaskActive != false) return;
+            if (VideoSourcesTaskActive) return;
             VideoSourcesTaskActive = true;
 
             Task.Factory.StartNew(() =>
@@ -124,7 +124,7 @@ namespace talratec.rdaa.video
                                     {
                                         // Goes to the outer catch, which ends this pass before any
                                         // channel is removed or added.
-                                        throw new Exception(string.Format("RDVAConnector: bad local video source descriptor"));
+                                        throw new Exception("RDVAConnector: bad local video source descriptor");
                                     }
 
                                     // Walks backwards so that RemoveAt does not shift entries that
@@ -162,7 +162,7 @@ namespace talratec.rdaa.video
                                         string destinationID;
                                         string configuration;
 
-                                        TryGetVideoSourceData((JObject)pvideoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration);
+                                        TryGetVideoSourceData(pvideoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration);
 
                                         Remove(sourceAddress, destinationAddress, destinationID, configuration);
                                     }
@@ -238,7 +238,7 @@ namespace talratec.rdaa.video
                         string destinationID;
                         string configuration;
 
-                        TryGetVideoSourceData((JObject)pvideoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration);
+                        TryGetVideoSourceData(pvideoSource, out sourceAddress, out destinationAddress, out destinationID, out configuration);
 
                         Remove(sourceAddress, destinationAddress, destinationID, configuration);
                     }
