@@ -8,6 +8,7 @@ using talratec.rdaa.heartbeat;
 using talratec.rdaa.log;
 using System.Net.NetworkInformation;
 using talratec.rdaa.messaging;
+using talratec.rdaa.shield;
 
 namespace talratec.rdaa.poolrda
 {
@@ -172,7 +173,7 @@ namespace talratec.rdaa.poolrda
                 // Anything after a second ':' is ignored.
                 var value = parameter[1].ToLowerInvariant();
 
-                if (key == "heartbeat-period")
+                if (key == ConfigKey.HEARTBEAT_PERIOD)
                 {
                     // The decimal separator is '.' whatever the locale; unparsable values keep the
                     // old period.

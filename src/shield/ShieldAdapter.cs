@@ -540,7 +540,7 @@ namespace talratec.rdaa.shield
                 configuration[confKey] = confValue;
                 switch (confKey)
                 {
-                    case "intercom_type":
+                    case ConfigKey.INTERCOM_TYPE:
                         // change intercom type, here handve complete reset
                         if (IntercomTypeReceivedFromRDDC.Equals(confValue))
                         {
@@ -551,21 +551,21 @@ namespace talratec.rdaa.shield
                         IntercomTypeReceivedFromRDDC = confValue;
                         externalModulesRestartRequired = true;
                         break;
-                    case "rx-base-db":
+                    case ConfigKey.RX_BASE_DB:
                         // change RX volume live
                         if (double.TryParse(confValue,out double rxVolume))
                         {
                             audioChannel.Configuration.RXVolume = rxVolume;
                         }
                         break;
-                    case "tx-base-db":
+                    case ConfigKey.TX_BASE_DB:
                         // change TX volume live
                         if (double.TryParse(confValue, out double txVolume))
                         {
                             audioChannel.Configuration.TXVolume = txVolume;
                         }
                         break;
-                    case "privileged-mode":
+                    case ConfigKey.PRIVILEGED_MODE:
                         // bool.TryParse accepts only "true" or "false" in any case; other values
                         // leave the setting as it is.
                         if (bool.TryParse(confValue, out bool privilegedMode))
@@ -573,27 +573,27 @@ namespace talratec.rdaa.shield
                             this.isPrivilegedMode = privilegedMode;
                         }
                         break;
-                    case "firmware-update-enabled":
+                    case ConfigKey.FIRMWARE_UPDATE_ENABLED:
                         if (bool.TryParse(confValue, out bool firmwareUpdateEnabled))
                         {
                             RDAA.m_FirmwareUpdateEnabled = firmwareUpdateEnabled;
                         }
                         break;
-                    case "ptt-pause":
+                    case ConfigKey.PTT_PAUSE:
                         // change PTT pause live
                         if (double.TryParse(confValue, out double PTTPause))
                         {
                             audioChannel.Configuration.PTTPause = PTTPause;
                         }
                         break;
-                    case "ptt-mode":
+                    case ConfigKey.PTT_MODE:
                         // change PTT mode live
                         if (bool.TryParse(confValue, out bool PTTMode))
                         {
                             audioChannel.Configuration.PTTMode = PTTMode;
                         }
                         break;
-                    case "stm-driver-wait-time":
+                    case ConfigKey.STM_DRIVER_WAIT_TIME:
                         if (int.TryParse(confValue, out int stmDriverWaitTime))
                         {
                             if (this.stmDriverWaitTime != stmDriverWaitTime)
@@ -603,7 +603,7 @@ namespace talratec.rdaa.shield
                             }
                         }
                         break;
-                    case "stm-driver-flags":
+                    case ConfigKey.STM_DRIVER_FLAGS:
                         if (int.TryParse(confValue, out int stmDriverFlags))
                         {
                             if (this.stmDriverFlags != stmDriverFlags)
@@ -613,7 +613,7 @@ namespace talratec.rdaa.shield
                             }
                         }
                         break;
-                    case "heartbeat-period":
+                    case ConfigKey.HEARTBEAT_PERIOD:
                         if (double.TryParse(confValue, out double heartbeatPeriod))
                         {
                             heartbeatModule.HeartBeatPeriod = heartbeatPeriod;
@@ -726,7 +726,7 @@ namespace talratec.rdaa.shield
             logger.Log("NETWORK: ACTIVATE received {0} {1}", activityID, activityCommand);
             // Door opening runs on a task so the caller is not blocked; the GPIO command depends
             // on call state.
-            if (activityCommand == "opendoor")
+            if (activityCommand == Command.OPENDOOR_COMMAND)
             {
                 Task.Factory.StartNew(delegate
                 {
@@ -757,12 +757,12 @@ namespace talratec.rdaa.shield
                 });
                 return;
             }
-            else if (activityCommand.Contains("openrel"))
+            else if (activityCommand.Contains(Command.OPENREL_COMMAND))
             {
                 int relNumber;
                 // "openrel2" becomes relay 2; "openrel" alone or a non-numeric suffix is logged
                 // and dropped.
-                if (Int32.TryParse(activityCommand.Replace("openrel", ""), out int tmp))
+                if (Int32.TryParse(activityCommand.Replace(Command.OPENREL_COMMAND, ""), out int tmp))
                 {
                     relNumber = tmp;
                 }
@@ -792,7 +792,7 @@ namespace talratec.rdaa.shield
                 });
                 return;
             }
-            else if (activityCommand == "alarm")
+            else if (activityCommand == Command.ALARM_COMMAND)
             {
                 Task.Factory.StartNew(delegate
                 {
@@ -813,7 +813,7 @@ namespace talratec.rdaa.shield
                 });
                 return;
             }
-            else if (activityCommand == "cancelsignal")
+            else if (activityCommand == Command.CANCELSIGNAL_COMMAND)
             {
                 Task.Factory.StartNew(delegate
                 {

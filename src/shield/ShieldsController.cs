@@ -244,7 +244,7 @@ namespace talratec.rdaa.shield
             }
             poolShields.LoggerShield(shieldAddress).Log("NETWORK: ACTIVATE received {0} {1}", activityID, activityCommand);
 
-            if (activityCommand == "opendoor")
+            if (activityCommand == Command.OPENDOOR_COMMAND)
             {
                 // Each remote command runs on its own task under the shield's call lock, so it
                 // does not interleave with call setup or teardown on that shield. The ACTIVATED
@@ -260,14 +260,14 @@ namespace talratec.rdaa.shield
                     }
                 });
             }
-            else if (activityCommand.Contains("openrel"))
+            else if (activityCommand.Contains(Command.OPENREL_COMMAND))
             {
                 Int32 relNumber;
 
                 // The relay number is whatever follows removing every "openrel" from the command,
                 // so "openrel2" gives relay 2. A command with no number or other text is logged
                 // and not acknowledged at all.
-                if (Int32.TryParse(activityCommand.Replace("openrel", ""), out int result))
+                if (Int32.TryParse(activityCommand.Replace(Command.OPENREL_COMMAND, ""), out int result))
                 {
                     relNumber = result;
                 }
@@ -288,7 +288,7 @@ namespace talratec.rdaa.shield
                     }
                 });
             }
-            else if (activityCommand == "alarm")
+            else if (activityCommand == Command.ALARM_COMMAND)
             {
                 Task.Factory.StartNew(() =>
                 {
@@ -301,7 +301,7 @@ namespace talratec.rdaa.shield
                     }
                 });
             }
-            else if (activityCommand == "cancelsignal")
+            else if (activityCommand == Command.CANCELSIGNAL_COMMAND)
             {
                 Task.Factory.StartNew(() =>
                 {
@@ -373,7 +373,7 @@ namespace talratec.rdaa.shield
                 string value = param[1];
                 switch (key)
                 {
-                    case "intercom_type":
+                    case ConfigKey.INTERCOM_TYPE:
                         // Only a changed intercom type is applied. Old drivers need a full restart
                         // for it, which is postponed until every setting has been read so several
                         // changes cost one restart.
@@ -391,39 +391,39 @@ namespace talratec.rdaa.shield
                             }
                         }
                         break;
-                    case "rx-base-db":
+                    case ConfigKey.RX_BASE_DB:
                         // Numeric and boolean settings that fail to parse are skipped, leaving the
                         // previous value unchanged.
                         if (Double.TryParse(value, out double AudioRXVolume)) this.shieldCollections.Shield(adapterUID).AudioRXVolume = AudioRXVolume;
                         break;
-                    case "tx-base-db":
+                    case ConfigKey.TX_BASE_DB:
                         if (Double.TryParse(value, out double AudioTXVolume)) this.shieldCollections.Shield(adapterUID).AudioTXVolume = AudioTXVolume;
                         break;
-                    case "privileged-mode":
+                    case ConfigKey.PRIVILEGED_MODE:
                         if (Boolean.TryParse(value, out bool isPrivilegedMode)) this.shieldCollections.Shield(adapterUID).IsPrivilegedMode = isPrivilegedMode;
                         break;
-                    case "firmware-update-enabled":
+                    case ConfigKey.FIRMWARE_UPDATE_ENABLED:
                         if (Boolean.TryParse(value, out bool FirmwareUpdateEnabled))
                         {
                         }
                         break;
-                    case "ptt-pause":
+                    case ConfigKey.PTT_PAUSE:
                         if (Double.TryParse(value, out double AudioPTTPause)) this.shieldCollections.Shield(adapterUID).AudioPTTPause = AudioPTTPause;
                         break;
-                    case "ptt-mode":
+                    case ConfigKey.PTT_MODE:
                         if (Boolean.TryParse(value, out bool AudioPTTMode)) this.shieldCollections.Shield(adapterUID).AudioPTTMode = AudioPTTMode;
                         break;
-                    case "stm-driver-wait-time":
+                    case ConfigKey.STM_DRIVER_WAIT_TIME:
                         if (Int32.TryParse(value, out Int32 SoundDriverWaitDelay))
                         {
                         }
                         break;
-                    case "stm-driver-flags":
+                    case ConfigKey.STM_DRIVER_FLAGS:
                         if (Int32.TryParse(value, out Int32 SoundDriverFlags))
                         {
                         }
                         break;
-                    case "heartbeat-period":
+                    case ConfigKey.HEARTBEAT_PERIOD:
                         if (Double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out Double HeartBeatPeriod)) this.shieldCollections.Shield(adapterUID).HeartBeatPeriod = HeartBeatPeriod;
                         break;
                     default:
@@ -629,11 +629,11 @@ namespace talratec.rdaa.shield
                         PushShieldDataRDBA(shieldAddress, adapterUID);
                         if (this.IsMultiShield)
                         {
-                            this.shieldListFile.PutRDAShield("iShield", adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
+                            this.shieldListFile.PutRDAShield(TypsRDAShield.ShieldI, adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
                         }
                         else
                         {
-                            this.shieldListFile.PutRDAShield("Shield", adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
+                            this.shieldListFile.PutRDAShield(TypsRDAShield.Shield, adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
                         }
 
                         RDAA.m_LEDIndicator.Set(led.States.UPMIN);
@@ -647,11 +647,11 @@ namespace talratec.rdaa.shield
                 //записываем в лист файл
                 if (this.IsMultiShield)
                 {
-                    this.shieldListFile.PutRDAShield("iShield", adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
+                    this.shieldListFile.PutRDAShield(TypsRDAShield.ShieldI, adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
                 }
                 else
                 {
-                    this.shieldListFile.PutRDAShield("Shield", adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
+                    this.shieldListFile.PutRDAShield(TypsRDAShield.Shield, adapterUID, shieldAddress.ToString(), versionShield, revisionShield, versionRdvi);
                 }
 
                 if (this.IsMultiShield)
