@@ -6,7 +6,7 @@ using Xunit;
 namespace talratec.rdaa.tests
 {
     /// <summary>
-    /// Job 12: `videosources` from RDDC makes the shield's RDVAConnector fetch the list from RDBA
+    /// `videosources` from RDDC makes the shield's RDVAConnector fetch the list from RDBA
     /// and keep one RTSP relay per listed source. Passes with or without ffmpeg installed.
     /// </summary>
     public class VideoTests
