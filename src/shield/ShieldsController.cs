@@ -414,12 +414,12 @@ namespace talratec.rdaa.shield
                         if (Boolean.TryParse(value, out bool AudioPTTMode)) this.shieldCollections.Shield(adapterUID).AudioPTTMode = AudioPTTMode;
                         break;
                     case ConfigKey.STM_DRIVER_WAIT_TIME:
-                        if (Int32.TryParse(value, out Int32 SoundDriverWaitDelay))
+                        if (Int32.TryParse(value, out Int32 stmDriverWaitTime))
                         {
                         }
                         break;
                     case ConfigKey.STM_DRIVER_FLAGS:
-                        if (Int32.TryParse(value, out Int32 SoundDriverFlags))
+                        if (Int32.TryParse(value, out Int32 stmDriverFlags))
                         {
                         }
                         break;

@@ -33,11 +33,11 @@ namespace talratec.rdaa.stm
                 return false;
             }
         }
-        public static bool ShieldIdSupportedByRDVI(string RDVIVersion)
+        public static bool ShieldIdSupportedByRDVI(string rdviVersion)
         {
             // This version is a whole build number. Null, empty or non-numeric input fails the
             // parse and reports no support.
-            if (int.TryParse(RDVIVersion, out int version)
+            if (int.TryParse(rdviVersion, out int version)
                 && version >= 326)
             {
                 return true;

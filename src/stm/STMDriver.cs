@@ -25,9 +25,9 @@ namespace talratec.rdaa.stm
         /// Parses as a double, so "1.15" and "1.2" both pass, while a non-numeric string always
         /// returns false.
         /// </summary>
-        public bool BlackListSupport(string ModuleVersion)
+        public bool BlackListSupport(string moduleVersion)
         {
-            if (double.TryParse(ModuleVersion, out double result) && result >= 1.15)
+            if (double.TryParse(moduleVersion, out double result) && result >= 1.15)
             {
                 return true;
             }
@@ -51,9 +51,9 @@ namespace talratec.rdaa.stm
         /// <summary>
         /// An integer compare, so "326" passes and "325" or a non-integer such as "3.26" fails.
         /// </summary>
-        public bool ShieldIdSupportedByRDVI(string RDVIVersion)
+        public bool ShieldIdSupportedByRDVI(string rdviVersion)
         {
-            if (int.TryParse(RDVIVersion, out int result) && result >= 326)
+            if (int.TryParse(rdviVersion, out int result) && result >= 326)
             {
                 return true;
             }
